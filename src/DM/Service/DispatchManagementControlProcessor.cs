@@ -350,7 +350,7 @@ namespace DM.Service
                     Version = a.Version
                 }).ToList();
 
-                ret.EndPoints = data.Where(a => a.MessageType.StartsWith("EndPoint")).Select(a => new Definition
+                ret.EndPoints = data.Where(a => a.MessageType.StartsWith("Endpoint")).Select(a => new Definition
                 {
                     Id = a.Id,
                     Name = a.Name,

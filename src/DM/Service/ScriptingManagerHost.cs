@@ -225,7 +225,7 @@ namespace DM.Service
             // same cached list instance.
             if ((DateTime.UtcNow - _lastUpdate).TotalSeconds > 60)
             {
-                _dataSourceStats = ScriptingDataSourceProcessor.Host.GetDataSourceStates();
+                _dataSourceStats = Program.ScriptingDataSourceInstance.GetStates();
                 _lastUpdate = DateTime.UtcNow;
             }
             return _dataSourceStats;

@@ -17,7 +17,6 @@ using Newtonsoft.Json;
 using System.IO;
 using DM.Library.DataAccess.Adapter;
 using DM.Library.Collections.Threaded;
-using DM.Library.Uploads;
 using DM.Library.Scripting;
 
 namespace DM.Service

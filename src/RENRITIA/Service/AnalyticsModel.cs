@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 
-using RENRITIA.Library.Collections.Threaded;
-using RENRITIA.Library.Domain;
+using DM.Library.Collections.Threaded;
+using DM.Library.Domain;
 
-namespace RENRITIA.Service {
+namespace DM.Service {
 	/// <summary>
 	/// Running counters guarded by one reader-writer lock; every counter change happens under the
 	/// write lock.

@@ -3,12 +3,12 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 
-using RENRITIA.Library.Collections.Threaded;
-using RENRITIA.Library.Domain;
+using DM.Library.Collections.Threaded;
+using DM.Library.Domain;
 
 using Newtonsoft.Json;
 
-namespace RENRITIA.Service
+namespace DM.Service
 {
     public class EndpointCacheElement
     {
@@ -43,7 +43,7 @@ namespace RENRITIA.Service
         /// <summary>
         /// Checks local cache to see if the call can be satisfied from cache.
         /// </summary>                
-        public static Object CheckEndPointCache(DispatchMessageType dispatchMessageType, string name, string content)
+        public static EndpointCacheElement CheckEndPointCache(DispatchMessageType dispatchMessageType, string name, string content)
         {
             if (!EndpointCacheManager.CacheLifetimes.ContainsKey(name))
             {

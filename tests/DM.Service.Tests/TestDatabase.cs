@@ -1,0 +1,35 @@
+using System.Configuration;
+using Npgsql;
+using Xunit;
+
+// The tests share the database, the processors' statics and the script engine: one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DM.Service.Tests
+{
+    /// <summary>The database of App.config, emptied before a test that needs it clean.</summary>
+    public static class TestDatabase
+    {
+        public static string ConnectionString
+        {
+            get { return ConfigurationManager.ConnectionStrings["DM"].ConnectionString; }
+        }
+
+        public static void Clear()
+        {
+            Execute("TRUNCATE dispatch_message, dispatch_message_type, dispatch_message_script, dispatch_message_state RESTART IDENTITY");
+        }
+
+        public static object Execute(string sql)
+        {
+            using (var connection = new NpgsqlConnection(ConnectionString))
+            {
+                connection.Open();
+                using (var command = new NpgsqlCommand(sql, connection))
+                {
+                    return command.ExecuteScalar();
+                }
+            }
+        }
+    }
+}
