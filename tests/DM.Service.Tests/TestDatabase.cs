@@ -20,13 +20,16 @@ namespace DM.Service.Tests
             Execute("TRUNCATE dispatch_message, dispatch_message_type, dispatch_message_script, dispatch_message_state RESTART IDENTITY");
         }
 
-        public static object Execute(string sql)
+        /// <summary>Runs the SQL with the values as parameters @p0, @p1, ...; returns the first cell.</summary>
+        public static object Execute(string sql, params object[] values)
         {
             using (var connection = new NpgsqlConnection(ConnectionString))
             {
                 connection.Open();
                 using (var command = new NpgsqlCommand(sql, connection))
                 {
+                    for (int i = 0; i < values.Length; i++)
+                        command.Parameters.AddWithValue("p" + i, values[i] ?? (object)System.DBNull.Value);
                     return command.ExecuteScalar();
                 }
             }
