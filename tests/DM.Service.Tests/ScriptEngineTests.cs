@@ -45,39 +45,50 @@ End Class";
         }
 
         [Fact]
-        public void CSharpAndVbEventScriptsRunAndRecompileReplacesThem()
+        public void CompileProductionCompilesEachScriptKeepsErrorsAndRunsTheStartupScript()
         {
-            ScriptEngine.InitializeFromAppConfig();
-            var cs = Type("t_cs", "Event", CsEvent);
-            var vb = Type("t_vb", "Event", VbEvent, @"{""Language"":""VB""}");
-            Assert.Empty(Compile(cs));
-            Assert.Empty(Compile(vb));
+            TestDatabase.Clear();
+            ServiceHarness.AddScript("p_cs", "Event", CsEvent);
+            ServiceHarness.AddScript("p_vb", "EventSinglton", VbEvent, @"{""Language"":""VB""}");
+            ServiceHarness.AddScript("p_bad_cs", "Event", "public class A {\n  int x = ;\n}");
+            ServiceHarness.AddScript("p_bad_vb", "Event", "Public Class A\n  Dim x As Integer =\nEnd Class", @"{""Language"":""VB""}");
+            ServiceHarness.AddScript("_OnStartup", "Event", @"using DM.Library.Domain; using DM.Library.Scripting;
+public class S : IEventScript { public ScriptStatusEnum Execute(DispatchMessage m) { System.AppDomain.CurrentDomain.SetData(""startup"", m.Source); return ScriptStatusEnum.Complete; } }");
+            Program.ServerContext = new DispatchMessageContext();
+            var mep = new MessageEventProcessor();
+            mep.ThreadRunning.Set();
+            mep.ThreadHandle.Join();
+            mep.RecompileComplete += (s, e) => { };
 
+            Assert.True(mep.CompileProduction());
+
+            Assert.Equal("InternalStartup", AppDomain.CurrentDomain.GetData("startup"));
+            Assert.Matches(@"^Script: p_bad_cs .+ at 2,\d+\s*$", mep.MessageTypes["p_bad_cs"].CompileErrors);
+            Assert.Matches(@"^Script: p_bad_vb .+ at 2,21\s*$", mep.MessageTypes["p_bad_vb"].CompileErrors);
+            Assert.Equal("", mep.MessageTypes["p_cs"].CompileErrors + mep.MessageTypes["p_vb"].CompileErrors);
             var m = new DispatchMessage { Data = @"{""v"":""x""}" };
-            ScriptEngine.Execute(cs, m);
+            ScriptEngine.Execute(mep.MessageTypes["p_cs"], m);
             Assert.Equal(("Complete", "cs:x"), (m.Status, m.Data));
-            ScriptEngine.Execute(vb, m);
+            ScriptEngine.Execute(mep.MessageTypes["p_vb"], m);
             Assert.Equal(("Failed", "vb:4"), (m.Status, m.Data));
-
-            // A new compile drops the cached instance; a failed one keeps the old assembly running.
-            Assert.Empty(ScriptEngine.Compile("t_cs", CsEvent.Replace("Complete", "Redo"), false, null));
-            ScriptEngine.Execute(cs, m = new DispatchMessage { Data = @"{""v"":1}" });
-            Assert.Equal("Redo", m.Status);
-            Assert.NotEmpty(ScriptEngine.Compile("t_cs", "class {", false, null));
-            ScriptEngine.Execute(cs, m = new DispatchMessage { Data = @"{""v"":1}" });
-            Assert.Equal("Redo", m.Status);
+            Assert.Contains(Program.ServerContext.LoggingQueue.DequeueAll(), e => e.LogEntry.LogMessage == "Compiled script: p_vb");
         }
 
         [Fact]
-        public void CompileErrorsCarryLineAndColumn()
+        public void RecompileReplacesTheInstanceAndAFailedOneKeepsTheOld()
         {
-            var cs = ScriptEngine.Compile("t_bad_cs", "public class A {\n  int x = ;\n}", false, null);
-            Assert.Contains(cs, e => e.Line == 2 && e.Column > 1 && e.ErrorNumber == "CS1525");
-            var vb = ScriptEngine.CompileVB("t_bad_vb", "Public Class A\n  Dim x As Integer =\nEnd Class", false);
-            Assert.Contains(vb, e => e.Line == 2 && e.Column == 21 && e.ErrorNumber == "BC30201" && e.ErrorText.Length > 0);
-            Assert.False(ScriptEngine.Compiled.ContainsKey("t_bad_cs") || ScriptEngine.Compiled.ContainsKey("t_bad_vb"));
+            ScriptEngine.InitializeFromAppConfig();
+            var cs = Type("t_cs", "Event", CsEvent);
+            Assert.Empty(ScriptEngine.Compile("t_cs", CsEvent, false, null));
+            Func<string> run = () => { var m = new DispatchMessage { Data = @"{""v"":1}" }; ScriptEngine.Execute(cs, m); return m.Status; };
+            Assert.Equal("Complete", run());
 
-            var ex = Assert.Throws<ApplicationException>(() => ScriptEngine.Execute(Type("t_bad_cs", "Event", ""), new DispatchMessage()));
+            Assert.Empty(ScriptEngine.Compile("t_cs", CsEvent.Replace("Complete", "Redo"), false, null));
+            Assert.Equal("Redo", run());
+            Assert.NotEmpty(ScriptEngine.Compile("t_cs", "class {", false, null));
+            Assert.Equal("Redo", run());
+
+            var ex = Assert.Throws<ApplicationException>(() => ScriptEngine.Execute(Type("t_none", "Event", ""), new DispatchMessage()));
             Assert.Contains("not compiled", ex.Message);
         }
 
