@@ -88,7 +88,9 @@ namespace DM.Service.Tests
                 using (var form = NewForm())
                 {
                     Call(form, "btnLoadProduction_Click", null, EventArgs.Empty);
-                    var scripts = Field<ListView>(form, "listViewScriptList").Items.Cast<ListViewItem>().ToDictionary(i => i.Text);
+                    var scriptList = Field<ListView>(form, "listViewScriptList");
+                    scriptList.Handle.ToString();
+                    var scripts = scriptList.Items.Cast<ListViewItem>().ToDictionary(i => i.Text);
                     Assert.Equal(Color.DarkRed, scripts["Bad"].BackColor);
                     Assert.NotEqual(Color.DarkRed, scripts["Good"].BackColor);
                     Assert.Equal("", scripts["Good"].SubItems[5].Text);
