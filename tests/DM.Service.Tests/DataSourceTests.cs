@@ -102,7 +102,7 @@ namespace DM.Service.Tests
             // The message table requires a name, so this save fails.
             TestDataSource.Current.Host.SendMessage("TestSource", null, "kept on disk");
             string file = null;
-            TaskTests.Wait(() => (file = Directory.GetFiles(folder, "*.json").FirstOrDefault()) != null && new FileInfo(file).Length > 0);
+            TaskTests.Wait(() => Directory.Exists(folder) && (file = Directory.GetFiles(folder, "*.json").FirstOrDefault()) != null && new FileInfo(file).Length > 0);
             Assert.Equal(0, Count("data = 'kept on disk'"));
 
             // Mended, it is saved by the next pass over the folder (every 20 seconds).

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
+using DM.Library.Collections.Threaded;
 using DM.Library.DataAccess.Adapter;
 using DM.Library.Domain;
 using Newtonsoft.Json;
@@ -41,6 +42,8 @@ namespace DM.Service.Tests
                 DispatchMessageTypeAdapter.Save(t);
             if (Program.ServerContext == null)
                 Program.ServerContext = new DispatchMessageContext();
+            if (FormMainWindow.Messages == null)
+                FormMainWindow.Messages = new TQueue<DispatchMessage>();
             if (Program.MessageEventInstance == null)
                 Program.MessageEventInstance = new MessageEventProcessor();
             if (Program.TaskProcessor == null)
@@ -85,7 +88,8 @@ namespace DM.Service.Tests
         [Fact]
         public void IntervalTaskRunsWhenDueAndItsNextTimeIsKeptInTheStateFile()
         {
-            var stateFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TaskState.json");
+            // The processor's own expression: beside the exe, where BaseDirectory ends with a separator.
+            var stateFile = AppDomain.CurrentDomain.BaseDirectory + "TaskState.json";
             var saved = DateTimeOffset.Now.AddHours(1);
             File.WriteAllText(stateFile, JsonConvert.SerializeObject(new Dictionary<string, DateTimeOffset> { { "TaskLater", saved } }));
             // TaskDue has no saved time: it is due at today's midnight (UTC) plus its interval.
