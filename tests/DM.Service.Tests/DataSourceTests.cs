@@ -27,28 +27,26 @@ namespace DM.Service.Tests
         public DataSourceState GetState() { return new DataSourceState { Name = "TestSource", State = _state }; }
     }
 
+    /// <summary>Data-source plug-ins loaded, run and served by ScriptingDataSourceProcessor and its host, started as Program starts them.</summary>
     public class DataSourceTests
     {
         const string SmtpLog = "/tmp/smtp.log";
-        // Alerts of one name go out once per 30 minutes per process: the mail log is marked before
-        // the first processor of this class starts.
-        static long mailMark = -1;
 
-        static ScriptingDataSourceProcessor StartProcessor()
+        /// <summary>
+        /// Starts the service with SMS alerts on (mail alerts of one name go out once per 30 minutes
+        /// per process; SMS ones each time) and returns the size of the mail log before.
+        /// </summary>
+        static long StartService()
         {
-            if (mailMark < 0)
-                mailMark = Size(SmtpLog);
-            NotificationConfigurationService.Write(new NotificationConfig { EmailSettings = new EmailSettings { MailTo = { "datasources@localhost" } } });
-            if (Program.ServerContext == null)
-                Program.ServerContext = new DispatchMessageContext();
-            Program.ScriptingDataSourceInstance = new ScriptingDataSourceProcessor(Program.ServerContext);
-            return Program.ScriptingDataSourceInstance;
+            NotificationConfigurationService.Write(new NotificationConfig { SmsSettings = new SmsSettings { Enable = true, PhoneNumbers = { "5550199" }, GatewayDomain = "sms.localhost" } });
+            var mailMark = Size(SmtpLog);
+            ServiceHarness.Start();
+            return mailMark;
         }
 
-        static void Shutdown(ScriptingDataSourceProcessor sdsp)
+        static void StopService()
         {
-            sdsp.ThreadRunning.Set();
-            sdsp.ThreadHandle.Join();
+            ServiceHarness.Stop();
             File.Delete(NotificationConfigurationService.FileName);
         }
 
@@ -62,31 +60,37 @@ namespace DM.Service.Tests
         {
             TestDatabase.Clear();
             var logMark = Size(ConfigLogger.Instance.FileName);
-            var sdsp = StartProcessor();
-            var source = TestDataSource.Current;
-            TaskTests.Wait(() => sdsp.GetStates().Single().State == "Started");
-            Assert.Equal("TestSource", new DispatchManagementControlProcessor().GetAllDatasources().Single().Name);
+            var mailMark = StartService();
+            var sdsp = Program.ScriptingDataSourceInstance;
+            try
+            {
+                var source = TestDataSource.Current;
+                Assert.True(ServiceHarness.WaitFor(() => sdsp.GetStates().Single().State == "Started", 10));
+                Assert.Equal("TestSource", new DispatchManagementControlProcessor().GetAllDatasources().Single().Name);
 
-            // The misnamed plug-in is left out, logged and alerted.
-            Assert.Contains("NoSuchDataSource", Tail(ConfigLogger.Instance.FileName, logMark));
-            Assert.Contains("InitDataSource:MisnamedSource", Tail(SmtpLog, mailMark));
+                // The misnamed plug-in is left out, logged and alerted.
+                Assert.Contains("NoSuchDataSource", Tail(ConfigLogger.Instance.FileName, logMark));
+                Assert.Contains("Subject: InitDataSource:MisnamedSource", Tail(SmtpLog, mailMark));
 
-            const string args = "{\"SentTime\":\"2026-01-02T03:04:05Z\"}";
-            source.Host.SendMessage("TestSource", "DsSent", "queued", args);
-            source.Host.CreateMessage("TestSource", "DsCreated", "saved", args);
-            Assert.Equal(1, Count("name = 'DsCreated' AND data = 'saved'"));
-            TaskTests.Wait(() => Count("name = 'DsSent' AND data = 'queued'") == 1);
-            Assert.Equal(2, Count("source = 'TestSource' AND create_time = '2026-01-02 03:04:05+00'"));
+                const string args = "{\"SentTime\":\"2026-01-02T03:04:05Z\"}";
+                source.Host.SendMessage("TestSource", "DsSent", "queued", args);
+                source.Host.CreateMessage("TestSource", "DsCreated", "saved", args);
+                Assert.Equal(1, Count("name = 'DsCreated' AND data = 'saved'"));
+                Assert.True(ServiceHarness.WaitFor(() => Count("name = 'DsSent' AND data = 'queued'") == 1, 10));
+                Assert.Equal(2, Count("source = 'TestSource' AND create_time = '2026-01-02 03:04:05+00'"));
 
-            var txFile = Path.Combine(ConfigurationManager.AppSettings["TransactionLogFolder"], "tx-" + DateTime.UtcNow.ToString("ddd") + ".json");
-            var lines = File.Exists(txFile) ? File.ReadAllLines(txFile).Length : 0;
-            source.Host.CreateTransactionEntry(new TransactionEntry { Name = "first", Source = "TestSource" });
-            source.Host.CreateTransactionEntry(new TransactionEntry { Name = "second", Source = "TestSource" });
-            var written = File.ReadAllLines(txFile);
-            Assert.Equal(lines + 2, written.Length);
-            Assert.Equal("second", (string)JObject.Parse(written.Last())["Name"]);
-
-            Shutdown(sdsp);
+                var txFile = Path.Combine(ConfigurationManager.AppSettings["TransactionLogFolder"], "tx-" + DateTime.UtcNow.ToString("ddd") + ".json");
+                var lines = File.Exists(txFile) ? File.ReadAllLines(txFile).Length : 0;
+                source.Host.CreateTransactionEntry(new TransactionEntry { Name = "first", Source = "TestSource" });
+                source.Host.CreateTransactionEntry(new TransactionEntry { Name = "second", Source = "TestSource" });
+                var written = File.ReadAllLines(txFile);
+                Assert.Equal(lines + 2, written.Length);
+                Assert.Equal("second", (string)JObject.Parse(written.Last())["Name"]);
+            }
+            finally
+            {
+                StopService();
+            }
             Assert.Equal("Stopped", sdsp.GetStates().Single().State);
         }
 
@@ -97,21 +101,26 @@ namespace DM.Service.Tests
             var folder = ConfigurationManager.AppSettings["FailedMessageFolder"];
             if (Directory.Exists(folder))
                 Directory.Delete(folder, true);
-            var sdsp = StartProcessor();
+            StartService();
+            try
+            {
+                // The message table requires a name, so this save fails.
+                TestDataSource.Current.Host.SendMessage("TestSource", null, "kept on disk");
+                string file = null;
+                Assert.True(ServiceHarness.WaitFor(() => Directory.Exists(folder) && (file = Directory.GetFiles(folder, "*.json").FirstOrDefault()) != null && new FileInfo(file).Length > 0, 10));
+                Assert.Equal(0, Count("data = 'kept on disk'"));
 
-            // The message table requires a name, so this save fails.
-            TestDataSource.Current.Host.SendMessage("TestSource", null, "kept on disk");
-            string file = null;
-            TaskTests.Wait(() => Directory.Exists(folder) && (file = Directory.GetFiles(folder, "*.json").FirstOrDefault()) != null && new FileInfo(file).Length > 0);
-            Assert.Equal(0, Count("data = 'kept on disk'"));
-
-            // Mended, it is saved by the next pass over the folder (every 20 seconds).
-            var json = JObject.Parse(File.ReadAllText(file));
-            json["Name"] = "DsRecovered";
-            File.WriteAllText(file, json.ToString());
-            TaskTests.Wait(() => Count("name = 'DsRecovered' AND data = 'kept on disk'") == 1, 30);
-            Assert.False(File.Exists(file));
-            Shutdown(sdsp);
+                // Mended, it is saved by the next pass over the folder (every 20 seconds).
+                var json = JObject.Parse(File.ReadAllText(file));
+                json["Name"] = "DsRecovered";
+                File.WriteAllText(file, json.ToString());
+                Assert.True(ServiceHarness.WaitFor(() => Count("name = 'DsRecovered' AND data = 'kept on disk'") == 1, 30));
+                Assert.False(File.Exists(file));
+            }
+            finally
+            {
+                StopService();
+            }
         }
 
         static long Size(string path)
