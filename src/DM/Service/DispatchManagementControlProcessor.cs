@@ -62,6 +62,8 @@ namespace DM.Service
                 AgeOfStatus = DateTime.UtcNow;
                 CurrentStatus = new ServiceStatus();
                 var service = new WebServiceHost(typeof(DispatchManagementControlProcessor));
+                // Mono does not know the contentTypeMapper config attribute, so the mapper is set here.
+                ((WebHttpBinding)service.Description.Endpoints[0].Binding).ContentTypeMapper = new WCFExtensions.RestRawContentTypeMapper();
 
                 service.Open();
                 Running = true;

@@ -165,11 +165,23 @@ namespace DM.Service
             internal bool EnableIsoDateTimeConverter;
 
             protected override System.ServiceModel.Dispatcher.IDispatchMessageFormatter GetReplyDispatchFormatter(System.ServiceModel.Description.OperationDescription operationDescription, System.ServiceModel.Description.ServiceEndpoint endpoint)
-            { return new MessageFormatter(this.EnableStringEnumConverter, this.EnableIsoDateTimeConverter); }
+            {
+                // Under Mono the base reply formatter sends the JSON stream (see SerializeReplyMono).
+                return new MessageFormatter(this.EnableStringEnumConverter, this.EnableIsoDateTimeConverter)
+                { MonoReplyFormatter = Type.GetType("Mono.Runtime") != null ? base.GetReplyDispatchFormatter(operationDescription, endpoint) : null };
+            }
+
+            protected override void AddServerErrorHandlers(System.ServiceModel.Description.ServiceEndpoint endpoint, System.ServiceModel.Dispatcher.EndpointDispatcher endpointDispatcher)
+            {
+                base.AddServerErrorHandlers(endpoint, endpointDispatcher);
+                if (Type.GetType("Mono.Runtime") != null)
+                    endpointDispatcher.ChannelDispatcher.ErrorHandlers.Add(new WCF.MonoErrorHandler());
+            }
 
             internal class MessageFormatter : System.ServiceModel.Dispatcher.IDispatchMessageFormatter
             {
                 Newtonsoft.Json.JsonSerializer serializer;
+                internal System.ServiceModel.Dispatcher.IDispatchMessageFormatter MonoReplyFormatter;
 
                 internal MessageFormatter(bool enableStringEnumConverter, bool enableIsoDateTimeConverter)
                 {
@@ -206,7 +218,23 @@ namespace DM.Service
                     // writer is not disposed, because that would close the stream.
                     ms.Seek(0, System.IO.SeekOrigin.Begin);
 
+                    if (MonoReplyFormatter != null)
+                        return SerializeReplyMono(messageVersion, parameters, ms);
+                    return CreateStreamResponse(ms);
+                }
+
+                // Mono's WebOperationContext has no CreateStreamResponse: this method is never compiled there.
+                static System.ServiceModel.Channels.Message CreateStreamResponse(System.IO.MemoryStream ms)
+                {
                     return System.ServiceModel.Web.WebOperationContext.Current.CreateStreamResponse(ms, "application/json");
+                }
+
+                // Mono's own reply formatter sends a Stream result as the raw body; the content type is then set to JSON.
+                System.ServiceModel.Channels.Message SerializeReplyMono(System.ServiceModel.Channels.MessageVersion messageVersion, object[] parameters, System.IO.MemoryStream ms)
+                {
+                    var reply = MonoReplyFormatter.SerializeReply(messageVersion, parameters, ms);
+                    ((System.ServiceModel.Channels.HttpResponseMessageProperty)reply.Properties[System.ServiceModel.Channels.HttpResponseMessageProperty.Name]).Headers[System.Net.HttpResponseHeader.ContentType] = "application/json";
+                    return reply;
                 }
             }
         }
