@@ -6,7 +6,7 @@ using System.ServiceModel.Channels;
 namespace DM.Service.WCFExtensions
 {
     /// <summary>
-    /// Maps request content types for WCF REST: JSON types are parsed as JSON, while octet-stream, plain text,
+    /// Maps request content types for WCF REST: JSON types are parsed as JSON, while octet-stream,
     /// HTML and XML are passed through as raw streams.
     /// </summary>
     public class RestRawContentTypeMapper : WebContentTypeMapper
@@ -20,12 +20,15 @@ namespace DM.Service.WCFExtensions
             {
                 return WebContentFormat.Json;
             }
-            else if (contentType.Contains("application/octet-stream") || contentType.Contains("text/plain") || contentType.Contains("text/html") || contentType.Contains("application/xml"))
+            else if (contentType.Contains("application/octet-stream") || contentType.Contains("text/html") || contentType.Contains("application/xml"))
             {
                 return WebContentFormat.Raw;
             }
             else
             {
+                // Mono's encoder fails on Default; Windows then takes other types (text/plain) as Raw.
+                if (Type.GetType("Mono.Runtime") != null)
+                    return WebContentFormat.Raw;
                 return WebContentFormat.Default;
             }
         }
