@@ -26,6 +26,9 @@ namespace DM.Service.WCFExtensions
             }
             else
             {
+                // Mono's encoder fails on Default; Windows then takes other types (text/plain) as Raw.
+                if (Type.GetType("Mono.Runtime") != null)
+                    return WebContentFormat.Raw;
                 return WebContentFormat.Default;
             }
         }
