@@ -28,7 +28,6 @@ namespace DM.Service.Tests
 
         private static FormMainWindow NewForm()
         {
-            Program.ServerContext = new DispatchMessageContext();
             var form = new FormMainWindow();
             // The form's own one-second timer would race the test for the queues.
             Field<System.Timers.Timer>(form, "_UIUpdateTimer").Stop();
@@ -77,9 +76,8 @@ namespace DM.Service.Tests
         public void CompileButtonListsScriptsAndLogsAtMemoryLevel()
         {
             TestDatabase.Clear();
-            TestDatabase.Execute("INSERT INTO dispatch_message_type (name, message_type, script) VALUES " +
-                "('Good', 'Event', 'using DM.Library.Domain; using DM.Library.Scripting; public class Good : IEventScript { public ScriptStatusEnum Execute(DispatchMessage m) { return ScriptStatusEnum.Complete; } }'), " +
-                "('Bad', 'Event', 'public class Bad : { }')");
+            ServiceHarness.AddScript("Good", "Event", "using DM.Library.Domain; using DM.Library.Scripting; public class Good : IEventScript { public ScriptStatusEnum Execute(DispatchMessage m) { return ScriptStatusEnum.Complete; } }");
+            ServiceHarness.AddScript("Bad", "Event", "public class Bad : { }");
             FormMainWindow.Messages = new TQueue<DispatchMessage>();
             Program.ServerContext = new DispatchMessageContext();
             Program.MessageEventInstance = new MessageEventProcessor();
