@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Configuration;
 using Npgsql;
 
@@ -33,6 +34,20 @@ namespace DM.Library.DataAccess.Adapter
             {
                 return command.ExecuteNonQuery();
             }
+        }
+
+        /// <summary>Runs a query on a connection of its own and reads each row with read.</summary>
+        public static List<T> Query<T>(string sql, Func<NpgsqlDataReader, T> read, params object[] parameters)
+        {
+            var result = new List<T>();
+            using (var connection = Open())
+            using (var command = Command(connection, sql, parameters))
+            using (var reader = command.ExecuteReader())
+            {
+                while (reader.Read())
+                    result.Add(read(reader));
+            }
+            return result;
         }
 
         /// <summary>timestamptz takes only UTC: local times are converted, unspecified ones are taken as UTC.</summary>

@@ -167,15 +167,7 @@ namespace DM.Library.DataAccess.Adapter
 
         public static List<string> GetUniqueStatusList()
         {
-            var result = new List<string>();
-            using (var connection = Db.Open())
-            using (var command = Db.Command(connection, "SELECT DISTINCT status FROM dispatch_message ORDER BY status"))
-            using (var reader = command.ExecuteReader())
-            {
-                while (reader.Read())
-                    result.Add(reader.GetString(0));
-            }
-            return result;
+            return Db.Query("SELECT DISTINCT status FROM dispatch_message ORDER BY status", reader => reader.GetString(0));
         }
 
         /// <summary>
@@ -210,30 +202,20 @@ namespace DM.Library.DataAccess.Adapter
 
         private static List<DispatchMessage> Query(string sql, params object[] parameters)
         {
-            var result = new List<DispatchMessage>();
-            using (var connection = Db.Open())
-            using (var command = Db.Command(connection, sql, parameters))
-            using (var reader = command.ExecuteReader())
+            return Db.Query(sql, reader => new DispatchMessage
             {
-                while (reader.Read())
-                {
-                    result.Add(new DispatchMessage
-                    {
-                        Id = reader.GetInt64(0),
-                        Name = reader.GetString(1),
-                        Status = reader.GetString(2),
-                        Errors = Db.String(reader, 3),
-                        Data = reader.GetString(4),
-                        Source = Db.String(reader, 5),
-                        Arguments = Db.String(reader, 6),
-                        UserDefinedKey = Db.String(reader, 7),
-                        CreateTime = reader.GetDateTime(8),
-                        ProcessedTime = Db.Time(reader, 9),
-                        DoNotProcessUntil = Db.Time(reader, 10)
-                    });
-                }
-            }
-            return result;
+                Id = reader.GetInt64(0),
+                Name = reader.GetString(1),
+                Status = reader.GetString(2),
+                Errors = Db.String(reader, 3),
+                Data = reader.GetString(4),
+                Source = Db.String(reader, 5),
+                Arguments = Db.String(reader, 6),
+                UserDefinedKey = Db.String(reader, 7),
+                CreateTime = reader.GetDateTime(8),
+                ProcessedTime = Db.Time(reader, 9),
+                DoNotProcessUntil = Db.Time(reader, 10)
+            }, parameters);
         }
     }
 }

@@ -53,17 +53,7 @@ namespace DM.Library.DataAccess.Adapter
 
         private static List<StateEntry> Query(string sql, params object[] parameters)
         {
-            var result = new List<StateEntry>();
-            using (var connection = Db.Open())
-            using (var command = Db.Command(connection, sql, parameters))
-            using (var reader = command.ExecuteReader())
-            {
-                while (reader.Read())
-                {
-                    result.Add(new StateEntry { CreateTime = reader.GetDateTime(0), Item = reader.GetString(1), StateValue = Db.String(reader, 2) });
-                }
-            }
-            return result;
+            return Db.Query(sql, reader => new StateEntry { CreateTime = reader.GetDateTime(0), Item = reader.GetString(1), StateValue = Db.String(reader, 2) }, parameters);
         }
     }
 }

@@ -102,29 +102,18 @@ namespace DM.Library.DataAccess.Adapter
 
         private static List<DispatchMessageType> Query(bool production)
         {
-            var result = new List<DispatchMessageType>();
-            using (var connection = Db.Open())
-            using (var command = Db.Command(connection, "SELECT " + Columns + " FROM dispatch_message_type WHERE is_production = @production ORDER BY id",
-                "production", production))
-            using (var reader = command.ExecuteReader())
+            return Db.Query("SELECT " + Columns + " FROM dispatch_message_type WHERE is_production = @production ORDER BY id", reader => new DispatchMessageType
             {
-                while (reader.Read())
-                {
-                    result.Add(new DispatchMessageType
-                    {
-                        Id = reader.GetInt64(0),
-                        Name = reader.GetString(1),
-                        MessageType = reader.GetString(2),
-                        Script = reader.GetString(3),
-                        Version = reader.GetInt32(4),
-                        Configuration = reader.GetString(5),
-                        Active = reader.GetInt32(6),
-                        IsSyncMessage = reader.GetInt32(7),
-                        DispatchMessageScriptId = reader.IsDBNull(8) ? 0 : reader.GetInt64(8)
-                    });
-                }
-            }
-            return result;
+                Id = reader.GetInt64(0),
+                Name = reader.GetString(1),
+                MessageType = reader.GetString(2),
+                Script = reader.GetString(3),
+                Version = reader.GetInt32(4),
+                Configuration = reader.GetString(5),
+                Active = reader.GetInt32(6),
+                IsSyncMessage = reader.GetInt32(7),
+                DispatchMessageScriptId = reader.IsDBNull(8) ? 0 : reader.GetInt64(8)
+            }, "production", production);
         }
     }
 }
