@@ -7,7 +7,7 @@ using Xunit;
 
 namespace DM.Service.Tests
 {
-    /// <summary>The database of App.config, emptied before a test that needs it clean.</summary>
+    /// <summary>The tests' database (dm_test, see the csproj), emptied before a test that needs it clean.</summary>
     public static class TestDatabase
     {
         public static string ConnectionString
