@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Text;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace DM.Service.Tests
@@ -99,6 +100,20 @@ public class Echo : IEndpointScript { public object Execute(string data, string 
         {
             Assert.Equal("{\"Authorized\":true,\"IsError\":false,\"Result\":\"echo:plain text\"}",
                 Text(Call("POST", "endpoint/post/Echo", "text/plain", "plain text")));
+        }
+
+        [Fact]
+        public void ScriptCallsOnNamesWithoutStatisticsAnswerInsteadOfFaulting()
+        {
+            Assert.Equal("{\"Authorized\":false,\"ErrorMessage\":\"Script Nope does not exist\"}",
+                Text(Call("POST", "endpoint/script/Nope", "text/plain", "data")));
+
+            // A script compiled through the API has no statistics entry until its first call.
+            var echo2 = JsonConvert.SerializeObject(new { Name = "Echo2", MessageType = "Endpoint", Version = 1, Active = 1, Configuration = "{}", Script = EchoScript });
+            Assert.Equal("{\"IsError\":false,\"ErrorMessage\":\"\"}", Text(Call("POST", "scripts/Echo2/compile", "text/plain", echo2)));
+            Assert.Equal("{\"Authorized\":true,\"IsError\":false,\"Result\":\"echo:pong\"}",
+                Text(Call("POST", "endpoint/auth/Echo2", "text/plain", "pong")));
+            Assert.Equal(1, Program.MessageEventInstance.MessageStatistics["Echo2"].ExecutionCount);
         }
 
         [Fact]

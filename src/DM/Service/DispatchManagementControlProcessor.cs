@@ -632,6 +632,10 @@ namespace DM.Service
                 if (messageTypes.ContainsKey(name))
                 {
                     scriptContext = messageTypes[name];
+                    if (!Program.MessageEventInstance.MessageStatistics.ContainsKey(name))
+                    {
+                        Program.MessageEventInstance.MessageStatistics[name] = new ScriptStatistic(name);
+                    }
                     var stat = Program.MessageEventInstance.MessageStatistics[name];
                     stat.ExecutionCount++;
                     stat.LastExecutionTime = DateTime.UtcNow;
@@ -675,8 +679,11 @@ namespace DM.Service
                 
                 if (!isDebug)
                 {
-                    Program.MessageEventInstance.MessageStatistics[name].FailureCount++;
-                    Program.MessageEventInstance.MessageStatistics[name].FailureTime = DateTime.UtcNow;
+                    if (Program.MessageEventInstance.MessageStatistics.ContainsKey(name))
+                    {
+                        Program.MessageEventInstance.MessageStatistics[name].FailureCount++;
+                        Program.MessageEventInstance.MessageStatistics[name].FailureTime = DateTime.UtcNow;
+                    }
                     SendEmail(scriptContext, exception);
                 }
                 return new
@@ -767,8 +774,11 @@ namespace DM.Service
             {
                 if (!isDebug)
                 {
-                    Program.MessageEventInstance.MessageStatistics[name].FailureCount++;
-                    Program.MessageEventInstance.MessageStatistics[name].FailureTime = DateTime.UtcNow;
+                    if (Program.MessageEventInstance.MessageStatistics.ContainsKey(name))
+                    {
+                        Program.MessageEventInstance.MessageStatistics[name].FailureCount++;
+                        Program.MessageEventInstance.MessageStatistics[name].FailureTime = DateTime.UtcNow;
+                    }
                     SendEmail(scriptContext, exception);
                 }
                 return new
@@ -837,8 +847,11 @@ namespace DM.Service
 
                 if (!isDebug)
                 {
-                    Program.MessageEventInstance.MessageStatistics[name].FailureCount++;
-                    Program.MessageEventInstance.MessageStatistics[name].FailureTime = DateTime.UtcNow;
+                    if (Program.MessageEventInstance.MessageStatistics.ContainsKey(name))
+                    {
+                        Program.MessageEventInstance.MessageStatistics[name].FailureCount++;
+                        Program.MessageEventInstance.MessageStatistics[name].FailureTime = DateTime.UtcNow;
+                    }
                     SendEmail(scriptContext, exception);
                 }
                 return (new
@@ -929,8 +942,11 @@ namespace DM.Service
             {
                 if (!isDebug)
                 {
-                    Program.MessageEventInstance.MessageStatistics[name].FailureCount++;
-                    Program.MessageEventInstance.MessageStatistics[name].FailureTime = DateTime.UtcNow;
+                    if (Program.MessageEventInstance.MessageStatistics.ContainsKey(name))
+                    {
+                        Program.MessageEventInstance.MessageStatistics[name].FailureCount++;
+                        Program.MessageEventInstance.MessageStatistics[name].FailureTime = DateTime.UtcNow;
+                    }
                     SendEmail(scriptContext, exception);
                 }
                 return new
