@@ -106,7 +106,11 @@ namespace DM.Service
             catch (Exception ex)
             {
                 ConfigLogger.Instance.LogCritical(LogCategory, ex);
-                return new { };
+                return new
+                {
+                    IsError = true,
+                    ErrorMessage = ex.Message
+                };
             }
         }
 
@@ -140,7 +144,7 @@ namespace DM.Service
                 return new
                 {
                     IsError = true,
-                    ErrorMessage = string.Format("{0}:/r/n{1}", ex.Message, ex.StackTrace)
+                    ErrorMessage = string.Format("{0}:\r\n{1}", ex.Message, ex.StackTrace)
                 };
             }
         }
@@ -159,7 +163,7 @@ namespace DM.Service
                 return new
                 {
                     IsError = true,
-                    ErrorMessage = string.Format("{0}:/r/n{1}", ex.Message, ex.StackTrace)
+                    ErrorMessage = string.Format("{0}:\r\n{1}", ex.Message, ex.StackTrace)
                 };
             }
         }
@@ -199,7 +203,7 @@ namespace DM.Service
                 return new
                 {
                     IsError = true,
-                    ErrorMessage = string.Format("{0}:/r/n{1}", ex.Message, ex.StackTrace)
+                    ErrorMessage = string.Format("{0}:\r\n{1}", ex.Message, ex.StackTrace)
                 };
             }
         }
