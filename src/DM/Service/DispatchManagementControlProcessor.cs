@@ -473,7 +473,7 @@ namespace DM.Service
         public ScriptStatistic ExecuteScriptAction(string cmd, string scriptName)
         {
             ConfigLogger.Instance.LogDebug(LogCategory, $"ExecuteScriptAction: {cmd} {scriptName}");
-            if (!Program.MessageEventInstance.MessageStatistics.ContainsKey(scriptName) && cmd != "Start")
+            if (!Program.MessageEventInstance.MessageStatistics.ContainsKey(scriptName) && cmd.ToLower() != "start")
             {
                 ConfigLogger.Instance.LogError(LogCategory, "Message statistic not found;");
                 return null;
@@ -522,11 +522,7 @@ namespace DM.Service
                     break;
 
                 case "enable":
-                    if (Program.MessageEventInstance.MessageTypes.ContainsKey(scriptName))
-                    {
-                        Program.ScriptingDataSourceInstance.Start(scriptName);
-                    }
-                    else
+                    if (!Program.MessageEventInstance.MessageTypes.ContainsKey(scriptName))
                     {
                         Program.TaskProcessor.Start(scriptName);
                     }
@@ -546,11 +542,7 @@ namespace DM.Service
                     break;
 
                 case "disable":
-                    if (Program.MessageEventInstance.MessageTypes.ContainsKey(scriptName))
-                    {
-                        Program.ScriptingDataSourceInstance.Stop(scriptName);
-                    }
-                    else
+                    if (!Program.MessageEventInstance.MessageTypes.ContainsKey(scriptName))
                     {
                         Program.TaskProcessor.Stop(scriptName);
                     }
