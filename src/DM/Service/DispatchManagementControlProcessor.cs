@@ -984,7 +984,7 @@ namespace DM.Service
                         mailTo.AddRange(properties.NotifyOnFailure.Split(new[] { ',', ':', ';' }));
                     }
                 }
-                var subject = "Endpoint call: " + selectedType.Name + " execution failed";
+                var subject = "Endpoint call: " + selectedType?.Name + " execution failed";
                 var msgBody = "Endpoint Execution Failed " + Environment.NewLine + "Error: " + ex.Message + Environment.NewLine + "Full Trace: " + ex.ReadAllExceptions();
                 EMailService.SendMessage(mailTo.ToArray(), subject, msgBody);
             }
@@ -1012,7 +1012,7 @@ namespace DM.Service
             if (msg.TestSms)
             {
                 var client = new ScriptingSMSLibrary();
-                msg.ResultMessage = client.SendMessage(msg.SmsToEntry, subject, body, true);
+                msg.ResultMessage += (msg.TestEmail ? Environment.NewLine : string.Empty) + client.SendMessage(msg.SmsToEntry, subject, body, true);
             }
 
 
