@@ -106,7 +106,11 @@ namespace DM.Service
             catch (Exception ex)
             {
                 ConfigLogger.Instance.LogCritical(LogCategory, ex);
-                return new { };
+                return new
+                {
+                    IsError = true,
+                    ErrorMessage = ex.Message
+                };
             }
         }
 
@@ -140,7 +144,7 @@ namespace DM.Service
                 return new
                 {
                     IsError = true,
-                    ErrorMessage = string.Format("{0}:/r/n{1}", ex.Message, ex.StackTrace)
+                    ErrorMessage = string.Format("{0}:\r\n{1}", ex.Message, ex.StackTrace)
                 };
             }
         }
@@ -159,7 +163,7 @@ namespace DM.Service
                 return new
                 {
                     IsError = true,
-                    ErrorMessage = string.Format("{0}:/r/n{1}", ex.Message, ex.StackTrace)
+                    ErrorMessage = string.Format("{0}:\r\n{1}", ex.Message, ex.StackTrace)
                 };
             }
         }
@@ -199,7 +203,7 @@ namespace DM.Service
                 return new
                 {
                     IsError = true,
-                    ErrorMessage = string.Format("{0}:/r/n{1}", ex.Message, ex.StackTrace)
+                    ErrorMessage = string.Format("{0}:\r\n{1}", ex.Message, ex.StackTrace)
                 };
             }
         }
@@ -469,7 +473,7 @@ namespace DM.Service
         public ScriptStatistic ExecuteScriptAction(string cmd, string scriptName)
         {
             ConfigLogger.Instance.LogDebug(LogCategory, $"ExecuteScriptAction: {cmd} {scriptName}");
-            if (!Program.MessageEventInstance.MessageStatistics.ContainsKey(scriptName) && cmd != "Start")
+            if (!Program.MessageEventInstance.MessageStatistics.ContainsKey(scriptName) && cmd.ToLower() != "start")
             {
                 ConfigLogger.Instance.LogError(LogCategory, "Message statistic not found;");
                 return null;
@@ -518,11 +522,7 @@ namespace DM.Service
                     break;
 
                 case "enable":
-                    if (Program.MessageEventInstance.MessageTypes.ContainsKey(scriptName))
-                    {
-                        Program.ScriptingDataSourceInstance.Start(scriptName);
-                    }
-                    else
+                    if (!Program.MessageEventInstance.MessageTypes.ContainsKey(scriptName))
                     {
                         Program.TaskProcessor.Start(scriptName);
                     }
@@ -542,11 +542,7 @@ namespace DM.Service
                     break;
 
                 case "disable":
-                    if (Program.MessageEventInstance.MessageTypes.ContainsKey(scriptName))
-                    {
-                        Program.ScriptingDataSourceInstance.Stop(scriptName);
-                    }
-                    else
+                    if (!Program.MessageEventInstance.MessageTypes.ContainsKey(scriptName))
                     {
                         Program.TaskProcessor.Stop(scriptName);
                     }
@@ -632,6 +628,10 @@ namespace DM.Service
                 if (messageTypes.ContainsKey(name))
                 {
                     scriptContext = messageTypes[name];
+                    if (!Program.MessageEventInstance.MessageStatistics.ContainsKey(name))
+                    {
+                        Program.MessageEventInstance.MessageStatistics[name] = new ScriptStatistic(name);
+                    }
                     var stat = Program.MessageEventInstance.MessageStatistics[name];
                     stat.ExecutionCount++;
                     stat.LastExecutionTime = DateTime.UtcNow;
@@ -675,8 +675,11 @@ namespace DM.Service
                 
                 if (!isDebug)
                 {
-                    Program.MessageEventInstance.MessageStatistics[name].FailureCount++;
-                    Program.MessageEventInstance.MessageStatistics[name].FailureTime = DateTime.UtcNow;
+                    if (Program.MessageEventInstance.MessageStatistics.ContainsKey(name))
+                    {
+                        Program.MessageEventInstance.MessageStatistics[name].FailureCount++;
+                        Program.MessageEventInstance.MessageStatistics[name].FailureTime = DateTime.UtcNow;
+                    }
                     SendEmail(scriptContext, exception);
                 }
                 return new
@@ -767,8 +770,11 @@ namespace DM.Service
             {
                 if (!isDebug)
                 {
-                    Program.MessageEventInstance.MessageStatistics[name].FailureCount++;
-                    Program.MessageEventInstance.MessageStatistics[name].FailureTime = DateTime.UtcNow;
+                    if (Program.MessageEventInstance.MessageStatistics.ContainsKey(name))
+                    {
+                        Program.MessageEventInstance.MessageStatistics[name].FailureCount++;
+                        Program.MessageEventInstance.MessageStatistics[name].FailureTime = DateTime.UtcNow;
+                    }
                     SendEmail(scriptContext, exception);
                 }
                 return new
@@ -837,8 +843,11 @@ namespace DM.Service
 
                 if (!isDebug)
                 {
-                    Program.MessageEventInstance.MessageStatistics[name].FailureCount++;
-                    Program.MessageEventInstance.MessageStatistics[name].FailureTime = DateTime.UtcNow;
+                    if (Program.MessageEventInstance.MessageStatistics.ContainsKey(name))
+                    {
+                        Program.MessageEventInstance.MessageStatistics[name].FailureCount++;
+                        Program.MessageEventInstance.MessageStatistics[name].FailureTime = DateTime.UtcNow;
+                    }
                     SendEmail(scriptContext, exception);
                 }
                 return (new
@@ -929,8 +938,11 @@ namespace DM.Service
             {
                 if (!isDebug)
                 {
-                    Program.MessageEventInstance.MessageStatistics[name].FailureCount++;
-                    Program.MessageEventInstance.MessageStatistics[name].FailureTime = DateTime.UtcNow;
+                    if (Program.MessageEventInstance.MessageStatistics.ContainsKey(name))
+                    {
+                        Program.MessageEventInstance.MessageStatistics[name].FailureCount++;
+                        Program.MessageEventInstance.MessageStatistics[name].FailureTime = DateTime.UtcNow;
+                    }
                     SendEmail(scriptContext, exception);
                 }
                 return new
@@ -972,7 +984,7 @@ namespace DM.Service
                         mailTo.AddRange(properties.NotifyOnFailure.Split(new[] { ',', ':', ';' }));
                     }
                 }
-                var subject = "Endpoint call: " + selectedType.Name + " execution failed";
+                var subject = "Endpoint call: " + selectedType?.Name + " execution failed";
                 var msgBody = "Endpoint Execution Failed " + Environment.NewLine + "Error: " + ex.Message + Environment.NewLine + "Full Trace: " + ex.ReadAllExceptions();
                 EMailService.SendMessage(mailTo.ToArray(), subject, msgBody);
             }
@@ -1000,7 +1012,7 @@ namespace DM.Service
             if (msg.TestSms)
             {
                 var client = new ScriptingSMSLibrary();
-                msg.ResultMessage = client.SendMessage(msg.SmsToEntry, subject, body, true);
+                msg.ResultMessage += (msg.TestEmail ? Environment.NewLine : string.Empty) + client.SendMessage(msg.SmsToEntry, subject, body, true);
             }
 
 
