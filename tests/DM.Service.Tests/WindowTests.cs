@@ -73,6 +73,28 @@ namespace DM.Service.Tests
         }
 
         [Fact]
+        public void UpdateTimerRunsOnAfterAFailedPass()
+        {
+            Program.ServerContext = new DispatchMessageContext();
+            FormMainWindow.ScriptLibraryIsDirty = false;
+            using (var form = NewForm())
+            {
+                var timer = Field<System.Timers.Timer>(form, "_UIUpdateTimer");
+                // The timer starts in the constructor: a pass before the window has its handle
+                // fails in Invoke, and the timer must still run on.
+                Program.ServerContext.LoggingQueue.Enqueue(ScriptLogMessageArgs.Create(ScriptLogSeverityEnum.Error, "early", "Test"));
+                Assert.Throws<TargetInvocationException>(() => Call(form, "_UIUpdateTimer_Elapsed", timer, null));
+                Assert.True(timer.Enabled);
+                timer.Stop();
+
+                form.Handle.ToString();
+                Call(form, "_UIUpdateTimer_Elapsed", timer, null);
+                timer.Stop();
+                Assert.Equal("early", Field<ListView>(form, "listViewLogMessages").Items[0].SubItems[2].Text);
+            }
+        }
+
+        [Fact]
         public void CompileButtonListsScriptsAndLogsAtMemoryLevel()
         {
             TestDatabase.Clear();

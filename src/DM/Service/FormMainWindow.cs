@@ -158,43 +158,52 @@ namespace DM.Service
         private void _UIUpdateTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             // The timer is stopped for the whole handler and restarted only at the end, so a slow
-            // UI update can never overlap the next tick; any early return (disposed form, or an
-            // exception from Invoke) leaves it stopped for good.
+            // UI update can never overlap the next tick; it is restarted even when a step throws,
+            // and only a disposed form leaves it stopped.
             _UIUpdateTimer.Stop();
             _UIUpdateTimer.Enabled = false;
-            if (Program.ServerContext.LoggingQueue.Count > 0)
+            try
             {
-                this.Invoke((ThreadStart)delegate { DumpToGraphicalDisplay(); });
-            }
-            if (Messages.Count > 0)
-            {
+                if (Program.ServerContext.LoggingQueue.Count > 0)
+                {
+                    this.Invoke((ThreadStart)delegate { DumpToGraphicalDisplay(); });
+                }
+                if (Messages.Count > 0)
+                {
+                    if (this.IsDisposed)
+                    {
+                        return; // We're shutting down
+                    }
+                    try
+                    {
+                        this.Invoke((ThreadStart)delegate { DisplayMessagesInQueue(); });
+                    }
+                    catch
+                    {
+                        // Closing down - control may not be instantiated
+                    }
+                }
+                if (ScriptLibraryIsDirty)
+                {
+                    this.Invoke((ThreadStart)delegate
+                    {
+                        this.DisplayActiveMessages();
+                    });
+                }
                 if (this.IsDisposed)
                 {
                     return; // We're shutting down
                 }
-                try
-                {
-                    this.Invoke((ThreadStart)delegate { DisplayMessagesInQueue(); });
-                }
-                catch
-                {
-                    // Closing down - control may not be instantiated
-                }
+                this.Invoke((ThreadStart)ClearCompletedMessagesInTimerQueue);
             }
-            if (ScriptLibraryIsDirty)
+            finally
             {
-                this.Invoke((ThreadStart)delegate
+                if (!this.IsDisposed)
                 {
-                    this.DisplayActiveMessages();
-                });
+                    _UIUpdateTimer.Start();
+                    _UIUpdateTimer.Enabled = true;
+                }
             }
-            if (this.IsDisposed)
-            {
-                return; // We're shutting down
-            }
-            this.Invoke((ThreadStart)ClearCompletedMessagesInTimerQueue);
-            _UIUpdateTimer.Start();
-            _UIUpdateTimer.Enabled = true;
         }
 
         /// <summary>
