@@ -205,19 +205,19 @@ namespace DM.Service
           MessageBox.Show(ex.Message);
       }
 
-      // This also runs after a startup failure, when an instance may still be null.
+      // This also runs after a startup failure, so a processor that was never made is skipped.
       ConfigLogger.Instance.LogInfo(LogCategory, "Notification to shutdown");
 
       // Both threads are signalled before either is joined, so they shut down in parallel.
-      MessageEventInstance.ThreadRunning.Set();
+      MessageEventInstance?.ThreadRunning.Set();
 
-      ScriptingDataSourceInstance.ThreadRunning.Set();
+      ScriptingDataSourceInstance?.ThreadRunning.Set();
 
-      MessageEventInstance.ThreadHandle.Join();
+      MessageEventInstance?.ThreadHandle.Join();
 
-      ScriptingDataSourceInstance.ThreadHandle.Join();
+      ScriptingDataSourceInstance?.ThreadHandle.Join();
 
-      TaskProcessor.Stop();
+      TaskProcessor?.Stop();
 
       ConfigLogger.Instance.LogInfo(LogCategory, "Application shutdown");
     }
