@@ -548,9 +548,8 @@ namespace DM.Service
             }
             if (listViewLogMessages.Items.Count > MaxLogEntries) // Limit only to max entries in memory.
             {
-                // The loop stops while the index is still greater than MaxLogEntries, so
-                // MaxLogEntries + 1 rows remain; with 4000 the list keeps 4001 rows.
-                for (int i = listViewLogMessages.Items.Count - 1; i > MaxLogEntries; i--)
+                // Rows from index MaxLogEntries on are removed, so MaxLogEntries rows remain.
+                for (int i = listViewLogMessages.Items.Count - 1; i >= MaxLogEntries; i--)
                 {
                     listViewLogMessages.Items.RemoveAt(i); // Remove the item from the list
                 }
@@ -562,12 +561,12 @@ namespace DM.Service
             while (Messages.Count > 0)
             {
                 DispatchMessage msg = Messages.Dequeue();
-                // FindItemWithText matches by prefix, so an id can match an existing row whose id
-                // starts with the same digits.
-                var item = listViewMessageList.FindItemWithText(msg.Id.ToString());
+                // The row is found by its whole id, so an id that is a prefix of another is not
+                // taken for it.
+                var item = listViewMessageList.Items.Cast<ListViewItem>().FirstOrDefault(i => i.Text == msg.Id.ToString());
                 if (item == null)
                 {
-                    item = new ListViewItem(msg.Id.ToString());
+                    item = new ListViewItem(msg.Id.ToString()) { Tag = msg };
                     listViewMessageList.Items.Insert(0, item);
                 }
                 try
@@ -578,9 +577,8 @@ namespace DM.Service
             }
             if (listViewMessageList.Items.Count > 100)
             {
-                // As with the log list, the loop stops at index 101, so 101 rows remain after
-                // trimming.
-                for (int i = listViewMessageList.Items.Count - 1; i > 100; i--)
+                // As with the log list, rows from index 100 on are removed, so 100 rows remain.
+                for (int i = listViewMessageList.Items.Count - 1; i >= 100; i--)
                 {
                     listViewMessageList.Items.RemoveAt(i); // Remove the item from the list
                 }
