@@ -158,43 +158,52 @@ namespace DM.Service
         private void _UIUpdateTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             // The timer is stopped for the whole handler and restarted only at the end, so a slow
-            // UI update can never overlap the next tick; any early return (disposed form, or an
-            // exception from Invoke) leaves it stopped for good.
+            // UI update can never overlap the next tick; it is restarted even when a step throws,
+            // and only a disposed form leaves it stopped.
             _UIUpdateTimer.Stop();
             _UIUpdateTimer.Enabled = false;
-            if (Program.ServerContext.LoggingQueue.Count > 0)
+            try
             {
-                this.Invoke((ThreadStart)delegate { DumpToGraphicalDisplay(); });
-            }
-            if (Messages.Count > 0)
-            {
+                if (Program.ServerContext.LoggingQueue.Count > 0)
+                {
+                    this.Invoke((ThreadStart)delegate { DumpToGraphicalDisplay(); });
+                }
+                if (Messages.Count > 0)
+                {
+                    if (this.IsDisposed)
+                    {
+                        return; // We're shutting down
+                    }
+                    try
+                    {
+                        this.Invoke((ThreadStart)delegate { DisplayMessagesInQueue(); });
+                    }
+                    catch
+                    {
+                        // Closing down - control may not be instantiated
+                    }
+                }
+                if (ScriptLibraryIsDirty)
+                {
+                    this.Invoke((ThreadStart)delegate
+                    {
+                        this.DisplayActiveMessages();
+                    });
+                }
                 if (this.IsDisposed)
                 {
                     return; // We're shutting down
                 }
-                try
-                {
-                    this.Invoke((ThreadStart)delegate { DisplayMessagesInQueue(); });
-                }
-                catch
-                {
-                    // Closing down - control may not be instantiated
-                }
+                this.Invoke((ThreadStart)ClearCompletedMessagesInTimerQueue);
             }
-            if (ScriptLibraryIsDirty)
+            finally
             {
-                this.Invoke((ThreadStart)delegate
+                if (!this.IsDisposed)
                 {
-                    this.DisplayActiveMessages();
-                });
+                    _UIUpdateTimer.Start();
+                    _UIUpdateTimer.Enabled = true;
+                }
             }
-            if (this.IsDisposed)
-            {
-                return; // We're shutting down
-            }
-            this.Invoke((ThreadStart)ClearCompletedMessagesInTimerQueue);
-            _UIUpdateTimer.Start();
-            _UIUpdateTimer.Enabled = true;
         }
 
         /// <summary>
@@ -539,9 +548,8 @@ namespace DM.Service
             }
             if (listViewLogMessages.Items.Count > MaxLogEntries) // Limit only to max entries in memory.
             {
-                // The loop stops while the index is still greater than MaxLogEntries, so
-                // MaxLogEntries + 1 rows remain; with 4000 the list keeps 4001 rows.
-                for (int i = listViewLogMessages.Items.Count - 1; i > MaxLogEntries; i--)
+                // Rows from index MaxLogEntries on are removed, so MaxLogEntries rows remain.
+                for (int i = listViewLogMessages.Items.Count - 1; i >= MaxLogEntries; i--)
                 {
                     listViewLogMessages.Items.RemoveAt(i); // Remove the item from the list
                 }
@@ -553,12 +561,12 @@ namespace DM.Service
             while (Messages.Count > 0)
             {
                 DispatchMessage msg = Messages.Dequeue();
-                // FindItemWithText matches by prefix, so an id can match an existing row whose id
-                // starts with the same digits.
-                var item = listViewMessageList.FindItemWithText(msg.Id.ToString());
+                // The row is found by its whole id, so an id that is a prefix of another is not
+                // taken for it.
+                var item = listViewMessageList.Items.Cast<ListViewItem>().FirstOrDefault(i => i.Text == msg.Id.ToString());
                 if (item == null)
                 {
-                    item = new ListViewItem(msg.Id.ToString());
+                    item = new ListViewItem(msg.Id.ToString()) { Tag = msg };
                     listViewMessageList.Items.Insert(0, item);
                 }
                 try
@@ -569,9 +577,8 @@ namespace DM.Service
             }
             if (listViewMessageList.Items.Count > 100)
             {
-                // As with the log list, the loop stops at index 101, so 101 rows remain after
-                // trimming.
-                for (int i = listViewMessageList.Items.Count - 1; i > 100; i--)
+                // As with the log list, rows from index 100 on are removed, so 100 rows remain.
+                for (int i = listViewMessageList.Items.Count - 1; i >= 100; i--)
                 {
                     listViewMessageList.Items.RemoveAt(i); // Remove the item from the list
                 }
