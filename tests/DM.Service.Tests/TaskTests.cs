@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using DM.Library.Domain;
+using DM.Library.Scripting;
 using Newtonsoft.Json;
 using Xunit;
 
@@ -119,6 +120,27 @@ namespace DM.Service.Tests
             finally
             {
                 ServiceHarness.Stop();
+            }
+        }
+
+        [Fact]
+        public void FailureSmsGoesToTheGlobalNumbersWithoutAJobListAndWhenTheMailIsRefused()
+        {
+            NotificationConfigurationService.Write(new NotificationConfig { SmsSettings = new SmsSettings { Enable = true, PhoneNumbers = { "5550177" }, GatewayDomain = "sms.localhost" } });
+            Func<string, string, int> sms = (number, task) => Regex.Matches(File.ReadAllText("/tmp/smtp.log"), "To: " + number + "@sms.localhost\\s+Subject: " + task + "\\s").Count;
+            var before = new[] { sms("5550177", "TaskNoList"), sms("5550177", "TaskBadMail"), sms("5550178", "TaskBadMail") };
+            try
+            {
+                // TaskNoList names no SMS numbers; TaskBadMail names a mail recipient without a domain, which the mail library refuses.
+                StartTasks(("TaskNoList", Failing, "{\"IntervalInSeconds\": 60, \"ExecuteOnStartup\": true}"),
+                    ("TaskBadMail", Failing, "{\"IntervalInSeconds\": 60, \"ExecuteOnStartup\": true, \"NotifyOnFailure\": \"ops\", \"SMSNotifyOnFailure\": \"5550178\"}"));
+                Assert.True(ServiceHarness.WaitFor(() => sms("5550177", "TaskNoList") == before[0] + 1
+                    && sms("5550177", "TaskBadMail") == before[1] + 1 && sms("5550178", "TaskBadMail") == before[2] + 1, 15));
+            }
+            finally
+            {
+                ServiceHarness.Stop();
+                File.Delete(NotificationConfigurationService.FileName);
             }
         }
     }

@@ -381,8 +381,15 @@ namespace DM.Service
                     {
                         //the events are supressed on message type
                         FailedTaskEventMap[faillureArgs.MessageType.Name] = System.DateTime.UtcNow;
-                        SendEmail(faillureArgs);
-                        SendSms(faillureArgs);
+                        try
+                        {
+                            SendEmail(faillureArgs);
+                        }
+                        finally
+                        {
+                            // A failed mail still leaves the SMS to report the failure.
+                            SendSms(faillureArgs);
+                        }
                     }
                 }
                 catch (Exception ex)
@@ -424,8 +431,8 @@ namespace DM.Service
         /// <summary>
         /// Returns an empty string when SMS is suppressed for the job. Otherwise it joins the
         /// global numbers and the job's numbers with ';', with duplicates removed. The job's list
-        /// is split as is, so empty entries from ",," are kept. A null SMSNotifyOnFailure throws,
-        /// which SendSms catches.
+        /// is split as is, so empty entries from ",," are kept. A job without SMSNotifyOnFailure
+        /// adds no numbers of its own.
         /// </summary>
         string GetMessageTargets(FailureNotificationArgs args)
         {
@@ -440,7 +447,7 @@ namespace DM.Service
                 targets.Add(phoneNumber);
             }
 
-            targets.AddRange(eo.SMSNotifyOnFailure.Split(new char[] { ',', ';' }));
+            targets.AddRange((eo.SMSNotifyOnFailure ?? "").Split(new char[] { ',', ';' }));
             targets = targets.Distinct().ToList();
             //create list string
             StringBuilder sb = new StringBuilder();
