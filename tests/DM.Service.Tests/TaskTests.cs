@@ -143,5 +143,22 @@ namespace DM.Service.Tests
                 File.Delete(NotificationConfigurationService.FileName);
             }
         }
+
+        [Fact]
+        public void ATaskWithAnUnreadableIntervalLeavesTheOthersToStart()
+        {
+            try
+            {
+                // 1.5 is no whole number of seconds, so TaskHalf cannot start.
+                var tasks = StartTasks(("TaskHalf", Quick, "{\"IntervalInSeconds\": 1.5}"),
+                    ("TaskNext", Quick, "{\"IntervalInSeconds\": 1, \"ExecuteOnStartup\": true}"));
+                Assert.True(ServiceHarness.WaitFor(() => Stat("TaskNext").ExecutionCount >= 1, 10));
+                Assert.Null(tasks.GetTask("TaskHalf"));
+            }
+            finally
+            {
+                ServiceHarness.Stop();
+            }
+        }
     }
 }

@@ -150,7 +150,15 @@ namespace DM.Service
             //Create New Threads Per task type - initialize on thread for all scripts
             foreach (var v in taskScripts)
             {
-                this.Start(currentTaskState, v);
+                // A job whose configuration does not read is logged and left out; the others start.
+                try
+                {
+                    this.Start(currentTaskState, v);
+                }
+                catch (Exception ex)
+                {
+                    ConfigLogger.Instance.LogError(LogCategory, String.Format("Failed to start task : {0} {1}", v.Name, ex.Message));
+                }
             }
 
             //Upadte all services with current task state
@@ -160,7 +168,7 @@ namespace DM.Service
         /// <summary>
         /// A job is skipped unless Active is exactly 1 and its AssemblyName is compiled.
         /// Configuration must deserialize to TaskScriptProperties, and a null or invalid value
-        /// throws here.
+        /// throws here (InitializeScripts logs it and goes on with the next job).
         /// </summary>
         private void Start(Dictionary<string, DateTimeOffset> currentTaskState, DispatchMessageType v)
         {
