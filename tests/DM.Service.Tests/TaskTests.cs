@@ -160,5 +160,29 @@ namespace DM.Service.Tests
                 ServiceHarness.Stop();
             }
         }
+
+        [Fact]
+        public void IntervalTaskStartedByNameAndReloadedStaysOnceOnItsSchedule()
+        {
+            File.WriteAllText(AppDomain.CurrentDomain.BaseDirectory + "TaskState.json",
+                JsonConvert.SerializeObject(new Dictionary<string, DateTimeOffset> { { "TaskDaily", DateTimeOffset.Now.AddHours(-1) } }));
+            try
+            {
+                var tasks = StartTasks(("TaskDaily", Quick, "{\"IntervalInSeconds\": 60, \"RunTaskAtIntervalOnly\": true}"));
+                // The routes action/start and scripts/{name}/reload.
+                new DispatchManagementControlProcessor().ExecuteScriptAction("start", "TaskDaily");
+                Program.MessageEventInstance.ReloadScript("TaskDaily");
+
+                tasks.CheckForIdleTasks();
+                Assert.True(ServiceHarness.WaitFor(() => Stat("TaskDaily").ExecutionCount >= 1, 10));
+                Thread.Sleep(1000);
+                Assert.Equal(1, Stat("TaskDaily").ExecutionCount);
+                Assert.Equal(1, TestDatabase.Execute("SELECT active FROM dispatch_message_type WHERE name = 'TaskDaily'"));
+            }
+            finally
+            {
+                ServiceHarness.Stop();
+            }
+        }
     }
 }

@@ -548,7 +548,8 @@ namespace DM.Service
         /// </summary>
         internal void Stop(string scriptName)
         {
-            var task = _ActiveThreads.SingleOrDefault(a => a.MessageType.Name == scriptName);
+            var task = _ActiveThreads.SingleOrDefault(a => a.MessageType.Name == scriptName)
+                ?? _IdleThreads.SingleOrDefault(a => a.MessageType.Name == scriptName);
             if (task == null)
                 return;
 
@@ -578,13 +579,14 @@ namespace DM.Service
             DispatchMessageTypeAdapter.SetActive(task.MessageType.Id, false);
 
             _ActiveThreads.Remove(task);
+            _IdleThreads.Remove(task);
         }
 
 
         /// <summary>
-        /// Marks the job active again in storage and runs it as continuous, whatever its interval
-        /// settings say. The job must be found by GetRunningScripts, or nothing is started after
-        /// the stop.
+        /// Marks the job active again in storage and starts it in place of its old entry: an
+        /// interval job goes back on its schedule, any other runs continuously. The job must be
+        /// found by GetRunningScripts, or nothing is started after the stop.
         /// </summary>
         internal void Start(string scriptName)
         {
@@ -609,6 +611,14 @@ namespace DM.Service
             if (!ScriptEngine.Compiled.ContainsKey(mt.AssemblyName))
             {
                 ConfigLogger.Instance.LogError(LogCategory, String.Format("Failed to find compiled task : {0} ", mt.AssemblyName));
+                return;
+            }
+
+            //START ON SCHEDULE, FROM THE SAVED STATE
+            if (JsonConvert.DeserializeObject<TaskScriptProperties>(mt.Configuration).RunTaskAtIntervalOnly)
+            {
+                Start(ReadCurrentState(), mt);
+                WriteCurrentState();
                 return;
             }
 
