@@ -61,18 +61,20 @@ namespace DM.Service
     public DateTimeOffset NextRunTime { get; set; }
 
     /// <summary>
-    /// This constructor does not call NextId, so ContainerId stays 0. Interval-only tasks do not
-    /// start here; Run must be called.
+    /// Starts the task when autoStart is set. Interval-only tasks do not start here; Run must be
+    /// called.
     /// </summary>
     public TaskScriptContainer(DispatchMessageType messageType, bool autoStart = true)
     {
+      this.ContainerId = NextId();
+
       TaskAlive = SyncEventFactory2.OpenOrCreate(Guid.NewGuid().ToString());
 
       MessageType = messageType;
 
       _Settings = JsonConvert.DeserializeObject<TaskScriptProperties>(messageType.Configuration);
 
-      if (_Settings.RunTaskAtIntervalOnly == false)
+      if (autoStart && _Settings.RunTaskAtIntervalOnly == false)
         this.Run();
     }
 
