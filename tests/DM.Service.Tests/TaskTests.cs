@@ -76,7 +76,7 @@ namespace DM.Service.Tests
             var stateFile = AppDomain.CurrentDomain.BaseDirectory + "TaskState.json";
             var saved = DateTimeOffset.Now.AddHours(1);
             File.WriteAllText(stateFile, JsonConvert.SerializeObject(new Dictionary<string, DateTimeOffset> { { "TaskLater", saved } }));
-            // TaskDue has no saved time, so it is due at today's midnight (UTC) plus its interval.
+            // TaskDue has no saved time, so it is due at today's local midnight plus its interval.
             var tasks = StartTasks(("TaskDue", Quick, "{\"IntervalInSeconds\": 1, \"RunTaskAtIntervalOnly\": true}"),
                 ("TaskLater", Quick, "{\"IntervalInSeconds\": 1, \"RunTaskAtIntervalOnly\": true, \"ExecuteOnStartup\": true}"));
             try

@@ -120,8 +120,7 @@ namespace DM.Service
                 DateTimeOffset now = DateTimeOffset.Now;
                 if (now > idleThread.NextRunTime)
                 {
-                    // now.Date is local midnight with the offset kept, whereas the default in
-                    // Start uses UTC midnight. The two agree only when the local offset is zero.
+                    // now.Date is local midnight with the offset kept, as for the default in Start.
                     idleThread.NextRunTime = now.Date.AddDays(1).AddSeconds(idleThread.GetIntervalInSeconds());
                     idleThread.Run();
                     bScriptRan = true;
@@ -195,14 +194,14 @@ namespace DM.Service
                 //THREAD IS RUN DIRECTLY ON THE THE MAIN SERVICE THREAD (such as: hourly tasks can start be on previous days scheduled time)
                 var task = new TaskScriptContainer(v, false);
                 // A saved time wins over the default, so a restart keeps the schedule. The default
-                // is today's UTC midnight plus the interval, which may already be past and so run
+                // is today's local midnight plus the interval, which may already be past and so run
                 // on the first check.
                 if (currentTaskState.ContainsKey(task.MessageType.Name))
                 {
                     task.NextRunTime = currentTaskState[task.MessageType.Name];
                 } else
                 {
-                    task.NextRunTime = DateTime.UtcNow.Date.AddSeconds(properties.IntervalInSeconds);
+                    task.NextRunTime = DateTimeOffset.Now.Date.AddSeconds(properties.IntervalInSeconds);
                 }
 
                 if (Program.MessageEventInstance.MessageStatistics.ContainsKey(task.MessageType.Name))
