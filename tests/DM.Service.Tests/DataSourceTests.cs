@@ -104,10 +104,13 @@ namespace DM.Service.Tests
             StartService();
             try
             {
-                // The message table requires a name, so this save fails.
+                // The message table requires a name, so these saves fail, within a second: each is kept in its own file.
                 TestDataSource.Current.Host.SendMessage("TestSource", null, "kept on disk");
-                string file = null;
-                Assert.True(ServiceHarness.WaitFor(() => Directory.Exists(folder) && (file = Directory.GetFiles(folder, "*.json").FirstOrDefault()) != null && new FileInfo(file).Length > 0, 10));
+                TestDataSource.Current.Host.SendMessage("TestSource", null, "kept too");
+                string[] files = null;
+                Assert.True(ServiceHarness.WaitFor(() => Directory.Exists(folder) && (files = Directory.GetFiles(folder, "*.json").OrderBy(a => a).ToArray()).Length == 2 && files.All(f => new FileInfo(f).Length > 0), 10));
+                var file = files[0];
+                Assert.Contains("kept too", File.ReadAllText(files[1]));
                 Assert.Equal(0, Count("data = 'kept on disk'"));
 
                 // Mended, it is saved by the next pass over the folder (every 20 seconds).

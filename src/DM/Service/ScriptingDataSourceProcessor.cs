@@ -251,7 +251,7 @@ namespace DM.Service
             {
               // The UTC timestamp prefix makes recovery read files in the order they were written,
               // because it sorts by name.
-              Serializer<DispatchMessage>.SerializeAsJson(Path.Combine(GetErrorDirectory(), DateTime.UtcNow.ToString("yyyyMMdd_HHmmss_ttt_") + message.Name + ".json"), message);
+              Serializer<DispatchMessage>.SerializeAsJson(Path.Combine(GetErrorDirectory(), DateTime.UtcNow.ToString("yyyyMMdd_HHmmss_fff_") + message.Name + ".json"), message);
             }
             catch (Exception ex2)
             {
