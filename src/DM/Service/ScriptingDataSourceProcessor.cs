@@ -259,7 +259,7 @@ namespace DM.Service
 
               ConfigLogger.Instance.LogError("NotificationEventProcessor:ProcessQueue:Message", message.Data);
 
-              this._notificationService.InvokeNotification("$AIL-CORE-PANIC", "Severe Error; Unable to persist message TO DISK: " + ex.Message + " " + ex.StackTrace);
+              this._notificationService.InvokeNotification("$AIL-CORE-PANIC", "Severe Error; Unable to persist message TO DISK: " + ex2.Message + " " + ex2.StackTrace);
             }
 
           }
