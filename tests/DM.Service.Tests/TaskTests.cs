@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using DM.Library.Domain;
+using DM.Library.Scripting;
 using Newtonsoft.Json;
 using Xunit;
 
@@ -75,7 +76,7 @@ namespace DM.Service.Tests
             var stateFile = AppDomain.CurrentDomain.BaseDirectory + "TaskState.json";
             var saved = DateTimeOffset.Now.AddHours(1);
             File.WriteAllText(stateFile, JsonConvert.SerializeObject(new Dictionary<string, DateTimeOffset> { { "TaskLater", saved } }));
-            // TaskDue has no saved time, so it is due at today's midnight (UTC) plus its interval.
+            // TaskDue has no saved time, so it is due at today's local midnight plus its interval.
             var tasks = StartTasks(("TaskDue", Quick, "{\"IntervalInSeconds\": 1, \"RunTaskAtIntervalOnly\": true}"),
                 ("TaskLater", Quick, "{\"IntervalInSeconds\": 1, \"RunTaskAtIntervalOnly\": true, \"ExecuteOnStartup\": true}"));
             try
@@ -115,6 +116,68 @@ namespace DM.Service.Tests
                 tasks.ProcessFailedMessageQueue();
                 Assert.Equal(before + 1, mails());
                 Assert.Equal("task failed on purpose", stat.LastErrorString);
+            }
+            finally
+            {
+                ServiceHarness.Stop();
+            }
+        }
+
+        [Fact]
+        public void FailureSmsGoesToTheGlobalNumbersWithoutAJobListAndWhenTheMailIsRefused()
+        {
+            NotificationConfigurationService.Write(new NotificationConfig { SmsSettings = new SmsSettings { Enable = true, PhoneNumbers = { "5550177" }, GatewayDomain = "sms.localhost" } });
+            Func<string, string, int> sms = (number, task) => Regex.Matches(File.ReadAllText("/tmp/smtp.log"), "To: " + number + "@sms.localhost\\s+Subject: " + task + "\\s").Count;
+            var before = new[] { sms("5550177", "TaskNoList"), sms("5550177", "TaskBadMail"), sms("5550178", "TaskBadMail") };
+            try
+            {
+                // TaskNoList names no SMS numbers; TaskBadMail names a mail recipient without a domain, which the mail library refuses.
+                StartTasks(("TaskNoList", Failing, "{\"IntervalInSeconds\": 60, \"ExecuteOnStartup\": true}"),
+                    ("TaskBadMail", Failing, "{\"IntervalInSeconds\": 60, \"ExecuteOnStartup\": true, \"NotifyOnFailure\": \"ops\", \"SMSNotifyOnFailure\": \"5550178\"}"));
+                Assert.True(ServiceHarness.WaitFor(() => sms("5550177", "TaskNoList") == before[0] + 1
+                    && sms("5550177", "TaskBadMail") == before[1] + 1 && sms("5550178", "TaskBadMail") == before[2] + 1, 15));
+            }
+            finally
+            {
+                ServiceHarness.Stop();
+                File.Delete(NotificationConfigurationService.FileName);
+            }
+        }
+
+        [Fact]
+        public void ATaskWithAnUnreadableIntervalLeavesTheOthersToStart()
+        {
+            try
+            {
+                // 1.5 is no whole number of seconds, so TaskHalf cannot start.
+                var tasks = StartTasks(("TaskHalf", Quick, "{\"IntervalInSeconds\": 1.5}"),
+                    ("TaskNext", Quick, "{\"IntervalInSeconds\": 1, \"ExecuteOnStartup\": true}"));
+                Assert.True(ServiceHarness.WaitFor(() => Stat("TaskNext").ExecutionCount >= 1, 10));
+                Assert.Null(tasks.GetTask("TaskHalf"));
+            }
+            finally
+            {
+                ServiceHarness.Stop();
+            }
+        }
+
+        [Fact]
+        public void IntervalTaskStartedByNameAndReloadedStaysOnceOnItsSchedule()
+        {
+            File.WriteAllText(AppDomain.CurrentDomain.BaseDirectory + "TaskState.json",
+                JsonConvert.SerializeObject(new Dictionary<string, DateTimeOffset> { { "TaskDaily", DateTimeOffset.Now.AddHours(-1) } }));
+            try
+            {
+                var tasks = StartTasks(("TaskDaily", Quick, "{\"IntervalInSeconds\": 60, \"RunTaskAtIntervalOnly\": true}"));
+                // The routes action/start and scripts/{name}/reload.
+                new DispatchManagementControlProcessor().ExecuteScriptAction("start", "TaskDaily");
+                Program.MessageEventInstance.ReloadScript("TaskDaily");
+
+                tasks.CheckForIdleTasks();
+                Assert.True(ServiceHarness.WaitFor(() => Stat("TaskDaily").ExecutionCount >= 1, 10));
+                Thread.Sleep(1000);
+                Assert.Equal(1, Stat("TaskDaily").ExecutionCount);
+                Assert.Equal(1, TestDatabase.Execute("SELECT active FROM dispatch_message_type WHERE name = 'TaskDaily'"));
             }
             finally
             {

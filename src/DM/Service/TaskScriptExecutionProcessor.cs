@@ -120,8 +120,7 @@ namespace DM.Service
                 DateTimeOffset now = DateTimeOffset.Now;
                 if (now > idleThread.NextRunTime)
                 {
-                    // now.Date is local midnight with the offset kept, whereas the default in
-                    // Start uses UTC midnight. The two agree only when the local offset is zero.
+                    // now.Date is local midnight with the offset kept, as for the default in Start.
                     idleThread.NextRunTime = now.Date.AddDays(1).AddSeconds(idleThread.GetIntervalInSeconds());
                     idleThread.Run();
                     bScriptRan = true;
@@ -150,7 +149,15 @@ namespace DM.Service
             //Create New Threads Per task type - initialize on thread for all scripts
             foreach (var v in taskScripts)
             {
-                this.Start(currentTaskState, v);
+                // A job whose configuration does not read is logged and left out; the others start.
+                try
+                {
+                    this.Start(currentTaskState, v);
+                }
+                catch (Exception ex)
+                {
+                    ConfigLogger.Instance.LogError(LogCategory, String.Format("Failed to start task : {0} {1}", v.Name, ex.Message));
+                }
             }
 
             //Upadte all services with current task state
@@ -160,7 +167,7 @@ namespace DM.Service
         /// <summary>
         /// A job is skipped unless Active is exactly 1 and its AssemblyName is compiled.
         /// Configuration must deserialize to TaskScriptProperties, and a null or invalid value
-        /// throws here.
+        /// throws here (InitializeScripts logs it and goes on with the next job).
         /// </summary>
         private void Start(Dictionary<string, DateTimeOffset> currentTaskState, DispatchMessageType v)
         {
@@ -187,14 +194,14 @@ namespace DM.Service
                 //THREAD IS RUN DIRECTLY ON THE THE MAIN SERVICE THREAD (such as: hourly tasks can start be on previous days scheduled time)
                 var task = new TaskScriptContainer(v, false);
                 // A saved time wins over the default, so a restart keeps the schedule. The default
-                // is today's UTC midnight plus the interval, which may already be past and so run
+                // is today's local midnight plus the interval, which may already be past and so run
                 // on the first check.
                 if (currentTaskState.ContainsKey(task.MessageType.Name))
                 {
                     task.NextRunTime = currentTaskState[task.MessageType.Name];
                 } else
                 {
-                    task.NextRunTime = DateTime.UtcNow.Date.AddSeconds(properties.IntervalInSeconds);
+                    task.NextRunTime = DateTimeOffset.Now.Date.AddSeconds(properties.IntervalInSeconds);
                 }
 
                 if (Program.MessageEventInstance.MessageStatistics.ContainsKey(task.MessageType.Name))
@@ -381,8 +388,15 @@ namespace DM.Service
                     {
                         //the events are supressed on message type
                         FailedTaskEventMap[faillureArgs.MessageType.Name] = System.DateTime.UtcNow;
-                        SendEmail(faillureArgs);
-                        SendSms(faillureArgs);
+                        try
+                        {
+                            SendEmail(faillureArgs);
+                        }
+                        finally
+                        {
+                            // A failed mail still leaves the SMS to report the failure.
+                            SendSms(faillureArgs);
+                        }
                     }
                 }
                 catch (Exception ex)
@@ -424,8 +438,8 @@ namespace DM.Service
         /// <summary>
         /// Returns an empty string when SMS is suppressed for the job. Otherwise it joins the
         /// global numbers and the job's numbers with ';', with duplicates removed. The job's list
-        /// is split as is, so empty entries from ",," are kept. A null SMSNotifyOnFailure throws,
-        /// which SendSms catches.
+        /// is split as is, so empty entries from ",," are kept. A job without SMSNotifyOnFailure
+        /// adds no numbers of its own.
         /// </summary>
         string GetMessageTargets(FailureNotificationArgs args)
         {
@@ -440,7 +454,7 @@ namespace DM.Service
                 targets.Add(phoneNumber);
             }
 
-            targets.AddRange(eo.SMSNotifyOnFailure.Split(new char[] { ',', ';' }));
+            targets.AddRange((eo.SMSNotifyOnFailure ?? "").Split(new char[] { ',', ';' }));
             targets = targets.Distinct().ToList();
             //create list string
             StringBuilder sb = new StringBuilder();
@@ -533,7 +547,8 @@ namespace DM.Service
         /// </summary>
         internal void Stop(string scriptName)
         {
-            var task = _ActiveThreads.SingleOrDefault(a => a.MessageType.Name == scriptName);
+            var task = _ActiveThreads.SingleOrDefault(a => a.MessageType.Name == scriptName)
+                ?? _IdleThreads.SingleOrDefault(a => a.MessageType.Name == scriptName);
             if (task == null)
                 return;
 
@@ -563,13 +578,14 @@ namespace DM.Service
             DispatchMessageTypeAdapter.SetActive(task.MessageType.Id, false);
 
             _ActiveThreads.Remove(task);
+            _IdleThreads.Remove(task);
         }
 
 
         /// <summary>
-        /// Marks the job active again in storage and runs it as continuous, whatever its interval
-        /// settings say. The job must be found by GetRunningScripts, or nothing is started after
-        /// the stop.
+        /// Marks the job active again in storage and starts it in place of its old entry: an
+        /// interval job goes back on its schedule, any other runs continuously. The job must be
+        /// found by GetRunningScripts, or nothing is started after the stop.
         /// </summary>
         internal void Start(string scriptName)
         {
@@ -594,6 +610,14 @@ namespace DM.Service
             if (!ScriptEngine.Compiled.ContainsKey(mt.AssemblyName))
             {
                 ConfigLogger.Instance.LogError(LogCategory, String.Format("Failed to find compiled task : {0} ", mt.AssemblyName));
+                return;
+            }
+
+            //START ON SCHEDULE, FROM THE SAVED STATE
+            if (JsonConvert.DeserializeObject<TaskScriptProperties>(mt.Configuration).RunTaskAtIntervalOnly)
+            {
+                Start(ReadCurrentState(), mt);
+                WriteCurrentState();
                 return;
             }
 
