@@ -36,6 +36,7 @@ public class QueueScript : IEventScript {
             ServiceHarness.AddScript("Status", "Event", StatusScript);
             ServiceHarness.AddScript("Expiring", "Event", StatusScript, "{\"AutoExpireInSeconds\": 60}");
             ServiceHarness.AddScript("Queue", "Event", QueueScript);
+            ServiceHarness.AddScript("Bare", "Event", StatusScript, "");
             ServiceHarness.Start();
         }
 
@@ -61,6 +62,15 @@ public class QueueScript : IEventScript {
             Assert.Equal("Failed", ServiceHarness.Status(undefined));
             Assert.Equal("Message Missing is undefined", DispatchMessageAdapter.Get(undefined).Errors);
             Assert.Equal(1, Program.MessageEventInstance.MessageStatistics["Status"].FailureCount);
+        }
+
+        [Fact]
+        public void AScriptWithAnEmptyConfigurationCompilesAndRuns()
+        {
+            var id = ServiceHarness.AddMessage("Bare", "Complete");
+
+            Assert.True(ServiceHarness.WaitFor(() => ServiceHarness.Status(id) == "Complete"));
+            Assert.Equal(0, Program.MessageEventInstance.ActiveMessages);
         }
 
         [Fact]

@@ -580,7 +580,7 @@ namespace DM.Service
             var primaryScript = ScriptEngine.GetScript(v);
             List<System.CodeDom.Compiler.CompilerError> errors;
 
-            EventProperties properties = JsonConvert.DeserializeObject<EventProperties>(v.Configuration);
+            EventProperties properties = JsonConvert.DeserializeObject<EventProperties>(v.Configuration ?? "") ?? new EventProperties();
             // Only C# scripts get AdditionalReferences from the configuration. Everything else
             // goes to the VB compiler.
             if (primaryScript.Language == ScriptLanguageEnum.CSharp)
@@ -1317,7 +1317,7 @@ namespace DM.Service
 
         private string GetMessageTargets(FailureNotificationArgs args)
         {
-            EventProperties properties = JsonConvert.DeserializeObject<EventProperties>(args.MessageType.Configuration);
+            EventProperties properties = JsonConvert.DeserializeObject<EventProperties>(args.MessageType.Configuration ?? "") ?? new EventProperties();
             // Skip configured shut off
             if (properties.SupressSMSNotify)
             {
@@ -1460,7 +1460,8 @@ namespace DM.Service
                 return;
             }
 
-            DispatchMessageProperties props = JsonConvert.DeserializeObject<DispatchMessageProperties>(context.MessageType.Configuration);
+            // An empty or missing configuration reads as one with no properties set.
+            DispatchMessageProperties props = JsonConvert.DeserializeObject<DispatchMessageProperties>(context.MessageType.Configuration ?? "") ?? new DispatchMessageProperties();
 
             // Worked example: with AutoExpireInSeconds 300, a message whose UTC CreateTime is 400
             // s old is marked Expired, saved and counted as an error without running. A value of 0
