@@ -1232,8 +1232,8 @@ namespace DM.Service
             }
 
             // The entry may already be gone, removed by LookForIdleQueues before it set
-            // QueueAlive.
-            if (this.SyncMessageNamedQueues.ContainsKey(definition.Name))
+            // QueueAlive, or belong to a new queue of the same name, which keeps running.
+            if (this.SyncMessageNamedQueues.Values.Contains(definition))
             {
                 ConfigLogger.Instance.LogDebug(LogCategory, String.Format("Removing sync queue: {0} from collection", definition.Name));
 
