@@ -286,9 +286,13 @@ namespace DM.Service
             // With this limit, LookForIdleQueues, which removes only expired and empty queues, can
             // retire the queue soon after it is drained.
             SyncMessageNamedQueues[msg.QueueName].IdleTimeInMinutesBeforeTerminating = 1;
-            // DequeueAll empties the queue at once. A failure while saving one message is logged
-            // and the rest are still cancelled.
-            foreach (var message in SyncMessageNamedQueues[msg.QueueName].SyncMessageQueue.DequeueAll())
+            // DequeueAll empties the queue at once, under the lock that a message cancel holds while
+            // it rebuilds the queue, so the drained messages cannot be put back. A failure while
+            // saving one message is logged and the rest are still cancelled.
+            var queue = SyncMessageNamedQueues[msg.QueueName].SyncMessageQueue;
+            List<ScriptExecutionArgs> drained;
+            lock (queue) drained = queue.DequeueAll();
+            foreach (var message in drained)
             {
                 message.Message.Status = DispatchMessage.StatusCancelled;
                 try
@@ -683,7 +687,7 @@ namespace DM.Service
                                 // state rather than the in-memory copy.
                                 DispatchMessage dmsg = DispatchMessageAdapter.Get(context.Message.Id);
                                 UpdateMessageState(dmsg);
-                                definition.SyncMessageQueue.Dequeue();
+                                lock (definition.SyncMessageQueue) definition.SyncMessageQueue.Dequeue();
                                 break;
                             case "FailedAck":
                                 AckManager.Remove(context.Message.Id);
@@ -703,7 +707,7 @@ namespace DM.Service
                                 }
                                 else
                                 {
-                                    definition.SyncMessageQueue.Dequeue(); // Continue processing this queue after a transaction failure                                                
+                                    lock (definition.SyncMessageQueue) definition.SyncMessageQueue.Dequeue(); // Continue processing this queue after a transaction failure                                                
                                 }
                                 break;
                         }
@@ -717,12 +721,12 @@ namespace DM.Service
                         }
                         else
                         {
-                            definition.SyncMessageQueue.Dequeue(); // Continue processing this queue after a transaction failure
+                            lock (definition.SyncMessageQueue) definition.SyncMessageQueue.Dequeue(); // Continue processing this queue after a transaction failure
                         }
                     }
                     else
                     {
-                        definition.SyncMessageQueue.Dequeue();
+                        lock (definition.SyncMessageQueue) definition.SyncMessageQueue.Dequeue();
                     }
                 }
             }

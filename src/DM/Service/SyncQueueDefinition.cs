@@ -82,23 +82,26 @@ namespace DM.Service
         {
             DispatchMessage message = null;
             List<ScriptExecutionArgs> list = new List<ScriptExecutionArgs>();
-            foreach (var item in SyncMessageQueue.ToArray())
+            // The snapshot, clear and refill hold the queue's lock, which Enqueue and the queue's
+            // own Dequeue also take, so no message is lost or put back meanwhile.
+            lock (SyncMessageQueue)
             {
-                if (item.Message.Id == id)
+                foreach (var item in SyncMessageQueue.ToArray())
                 {
-                    message = item.Message;
-                    message.Status = ScriptStatusEnum.Cancelled.ToString();
-                    message.Errors = "Message cancelled by user";
+                    if (item.Message.Id == id)
+                    {
+                        message = item.Message;
+                        message.Status = ScriptStatusEnum.Cancelled.ToString();
+                        message.Errors = "Message cancelled by user";
+                    }
+                    else
+                        list.Add(item);
                 }
-                else
-                    list.Add(item);
-            }
-            if (message != null)
-            {
-                // The clear and refill are two separate calls, so an item enqueued between the
-                // snapshot and the clear is lost.
-                SyncMessageQueue.DequeueAll();
-                SyncMessageQueue.EnqueueAll(list);
+                if (message != null)
+                {
+                    SyncMessageQueue.DequeueAll();
+                    SyncMessageQueue.EnqueueAll(list);
+                }
             }
             return message;
         }
@@ -113,7 +116,7 @@ namespace DM.Service
             // This is a running total of everything ever enqueued, not the current queue length.
             // The increment is not atomic.
             _MessageCount++;
-            SyncMessageQueue.Enqueue(se);
+            lock (SyncMessageQueue) SyncMessageQueue.Enqueue(se);
         }
 
         internal TQueue<ScriptExecutionArgs> SyncMessageQueue;
