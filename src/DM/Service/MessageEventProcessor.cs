@@ -687,7 +687,7 @@ namespace DM.Service
                                 // state rather than the in-memory copy.
                                 DispatchMessage dmsg = DispatchMessageAdapter.Get(context.Message.Id);
                                 UpdateMessageState(dmsg);
-                                lock (definition.SyncMessageQueue) definition.SyncMessageQueue.Dequeue();
+                                definition.DequeueHead(context);
                                 break;
                             case "FailedAck":
                                 AckManager.Remove(context.Message.Id);
@@ -707,7 +707,7 @@ namespace DM.Service
                                 }
                                 else
                                 {
-                                    lock (definition.SyncMessageQueue) definition.SyncMessageQueue.Dequeue(); // Continue processing this queue after a transaction failure                                                
+                                    definition.DequeueHead(context); // Continue processing this queue after a transaction failure                                                
                                 }
                                 break;
                         }
@@ -721,12 +721,12 @@ namespace DM.Service
                         }
                         else
                         {
-                            lock (definition.SyncMessageQueue) definition.SyncMessageQueue.Dequeue(); // Continue processing this queue after a transaction failure
+                            definition.DequeueHead(context); // Continue processing this queue after a transaction failure
                         }
                     }
                     else
                     {
-                        lock (definition.SyncMessageQueue) definition.SyncMessageQueue.Dequeue();
+                        definition.DequeueHead(context);
                     }
                 }
             }

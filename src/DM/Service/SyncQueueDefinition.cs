@@ -82,8 +82,8 @@ namespace DM.Service
         {
             DispatchMessage message = null;
             List<ScriptExecutionArgs> list = new List<ScriptExecutionArgs>();
-            // The snapshot, clear and refill hold the queue's lock, which Enqueue and the queue's
-            // own Dequeue also take, so no message is lost or put back meanwhile.
+            // The snapshot, clear and refill hold the queue's lock, which Enqueue and DequeueHead
+            // also take, so no message is lost or put back meanwhile.
             lock (SyncMessageQueue)
             {
                 foreach (var item in SyncMessageQueue.ToArray())
@@ -120,6 +120,19 @@ namespace DM.Service
         }
 
         internal TQueue<ScriptExecutionArgs> SyncMessageQueue;
+
+        /// <summary>
+        /// Removes the head when it is still the given message: a cancel may have taken that
+        /// message out, or emptied the queue, while it ran.
+        /// </summary>
+        internal void DequeueHead(ScriptExecutionArgs head)
+        {
+            lock (SyncMessageQueue)
+            {
+                if (SyncMessageQueue.Count > 0 && SyncMessageQueue.Peek() == head)
+                    SyncMessageQueue.Dequeue();
+            }
+        }
 
         public virtual void OnShutdown(EventArgs e)
         {
