@@ -98,6 +98,7 @@ namespace DM.Service {
                 CurrentMessages.Remove(msg);
                 ActiveMessages -= 1;
                 // Counts every completion, with or without error, but never a cancellation.
+                TotalMessagesProcessed += 1;
                 TotalMessagesProcessed24 += 1;
                 if (ActiveMessages < 0) {
                     ActiveMessages = 0;
