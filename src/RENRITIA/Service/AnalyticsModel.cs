@@ -47,11 +47,15 @@ namespace DM.Service {
 
             if (this._TMLastMeasurement != day)
             {
-                // The day check above runs outside the lock, so two callers can both see a new
-                // day; resetting twice to zero is harmless.
                 this._LockData.EnterWriteLock();
                 try
                 {
+                    // Checked again under the lock: two callers can both see the new day, and the
+                    // second must not wipe what was counted after the first reset.
+                    if (this._TMLastMeasurement == day)
+                    {
+                        return;
+                    }
                     // Only the 24-hour counters reset; the lifetime totals keep growing.
                     CancelCount24 = 0;
                     ErrorCount24 = 0;
