@@ -101,15 +101,17 @@ namespace DM.Service
             AnalyticDataModel = new AnalyticsModel();
             MessageStatistics = new TDictionary<string, ScriptStatistic>();
             SyncMessageNamedQueues = new TDictionary<string, SyncQueueDefinition>();
-            // Initialize starts the Proc thread before the constructor returns.
-            Initialize();
 
+            // Read before Initialize, whose Proc thread passes it to ThreadPool.SetMaxThreads.
             var sMaxThreadsForPool = ConfigurationManager.AppSettings["MaxThreadsForPool"];
             if (!String.IsNullOrEmpty(sMaxThreadsForPool))
             {
                 // Int32.Parse throws on a non-numeric MaxThreadsForPool and ends construction.
                 this.MaxThreadsForPool = Int32.Parse(sMaxThreadsForPool);
             }
+
+            // Initialize starts the Proc thread before the constructor returns.
+            Initialize();
 
             // SMS settings are read once here, so later changes need a new instance.
             SmsService = NotificationConfigurationService.Read();
