@@ -1513,7 +1513,7 @@ namespace DM.Service
                     if (context.Message.DoNotProcessUntil != null &&
                         context.Message.DoNotProcessUntil > DateTime.UtcNow)
                     {
-                        context.Message.Errors += string.Format("; Retry @{0} - {1}", context.Message.DoNotProcessUntil, context.Message.Errors);
+                        context.Message.Errors += string.Format("; Retry @{0}", context.Message.DoNotProcessUntil);
                     }
                 }
                 else if (context.Message.Status == DispatchMessage.StatusRedo && !String.IsNullOrEmpty( context.Message.GetArguments().TargetQueueName))
