@@ -1491,7 +1491,8 @@ namespace DM.Service
             }
 
             AnalyticDataModel.StartMessage(context.Message);
-            MessageStatistics[context.MessageType.Name].ExecutionCount += 1;
+            // Runs of one script share its statistic, so its totals change under its lock.
+            lock (MessageStatistics[context.MessageType.Name]) MessageStatistics[context.MessageType.Name].ExecutionCount += 1;
             MessageStatistics[context.MessageType.Name].LastExecutionTime = DateTime.UtcNow;
             Stopwatch clock = new Stopwatch();
             clock.Start();
@@ -1568,7 +1569,7 @@ namespace DM.Service
             {
                 clock.Stop();
                 // ExecutionTime is a running total in milliseconds across all runs of the script.
-                MessageStatistics[context.MessageType.Name].ExecutionTime += clock.ElapsedMilliseconds;
+                lock (MessageStatistics[context.MessageType.Name]) MessageStatistics[context.MessageType.Name].ExecutionTime += clock.ElapsedMilliseconds;
                 Interlocked.Decrement(ref _ActiveMessages);
             }
             // The save comes after the finally block so the counters are already settled.
@@ -1601,7 +1602,7 @@ namespace DM.Service
                 Interlocked.Increment(ref _ErrorMessages);
                 AnalyticDataModel.CompleteMessage(sc.Message, true);
 
-                MessageStatistics[sc.MessageType.Name].FailureCount++;
+                lock (MessageStatistics[sc.MessageType.Name]) MessageStatistics[sc.MessageType.Name].FailureCount++;
                 MessageStatistics[sc.MessageType.Name].FailureTime = DateTime.UtcNow;
                 MessageStatistics[sc.MessageType.Name].LastErrorString = ex.Message;
 
