@@ -1158,21 +1158,28 @@ namespace DM.Service
 
                 foreach (var fileName in fileNames)
                 {
-                    ConfigLogger.Instance.LogInfo(LogCategory, string.Format("Apply message state recovery file {0}", fileName));
-                    DispatchMessage v =
-                        JsonConvert.DeserializeObject<DispatchMessage>(File.ReadAllText(fileName));
-                    // A file is deleted only when the save succeeds. A failed save rewrites the
-                    // same file, which stays for the next scan.
-                    if (UpdateMessageState(v))
+                    // A file that cannot be read or parsed is logged and left for the next scan;
+                    // the files after it are still applied.
+                    try
                     {
-                        File.Delete(fileName);
+                        ConfigLogger.Instance.LogInfo(LogCategory, string.Format("Apply message state recovery file {0}", fileName));
+                        DispatchMessage v =
+                            JsonConvert.DeserializeObject<DispatchMessage>(File.ReadAllText(fileName));
+                        // A file is deleted only when the save succeeds. A failed save rewrites the
+                        // same file, which stays for the next scan.
+                        if (UpdateMessageState(v))
+                        {
+                            File.Delete(fileName);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        ConfigLogger.Instance.LogError(LogCategory, ex);
                     }
                 }
             }
             catch (Exception ex)
             {
-                // A file that cannot be read or parsed ends this pass, and the remaining files
-                // wait for the next scan.
                 ConfigLogger.Instance.LogError(LogCategory, ex);
             }
         }
