@@ -77,6 +77,12 @@ namespace DM.Service
         internal int getMessageFailureCounter = MIN_FAILURES_BEFORE_SENDING_ALERT;
 
         /// <summary>
+        /// Set when the alert on failed calls to CheckForMessages is sent; only then does the next
+        /// successful call send the recovery email
+        /// </summary>
+        private bool _ReadFailureAlertSent;
+
+        /// <summary>
         /// Sets a default retry time for a message if there is no existing value
         /// </summary>
         internal long Default_Retry_Time = 30L;
@@ -1754,10 +1760,11 @@ namespace DM.Service
                 FormMainWindow.Messages.EnqueueAll(result.ToArray());
 
                 // Successful read.. See if recovery notification is needed
-                if (getMessageFailureCounter != MIN_FAILURES_BEFORE_SENDING_ALERT)
+                if (_ReadFailureAlertSent)
                 {
                     EmailService.SendMessage(new string[0], "AiL New Messages Read OK", "The system has recovered is able to read messages again", null);
                 }
+                _ReadFailureAlertSent = false;
                 getMessageFailureCounter = MIN_FAILURES_BEFORE_SENDING_ALERT;
 
                 return result;
@@ -1775,6 +1782,7 @@ namespace DM.Service
                 if (getMessageFailureCounter <= 0)
                 {
                     EmailService.SendMessage(new string[0], "AiL Cannot Read Message Table", string.Format("CheckForMessages(): Checking for new messages failed: {0} {1}", ex.Message, ex.StackTrace), null);
+                    _ReadFailureAlertSent = true;
 
                     getMessageFailureCounter = FAILURES_BETWEEN_ALERTS;
                 }
