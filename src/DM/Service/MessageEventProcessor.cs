@@ -1666,8 +1666,9 @@ namespace DM.Service
                 {
                     return false;
                 }
-                // ReEnqueueMessage reads RetryFailedInSecs.Value, so a message that sets
-                // RetryFailedMessages must also set RetryFailedInSecs.
+                // ReEnqueueMessage reads RetryFailedInSecs.Value: a message that sets
+                // RetryFailedMessages without it waits Default_Retry_Time.
+                args.RetryFailedInSecs = args.RetryFailedInSecs ?? Default_Retry_Time;
                 ReEnqueueMessage(sc, args);
                 return true;
             }
