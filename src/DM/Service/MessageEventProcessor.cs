@@ -77,6 +77,12 @@ namespace DM.Service
         internal int getMessageFailureCounter = MIN_FAILURES_BEFORE_SENDING_ALERT;
 
         /// <summary>
+        /// Set when the alert on failed calls to CheckForMessages is sent; only then does the next
+        /// successful call send the recovery email
+        /// </summary>
+        private bool _ReadFailureAlertSent;
+
+        /// <summary>
         /// Sets a default retry time for a message if there is no existing value
         /// </summary>
         internal long Default_Retry_Time = 30L;
@@ -101,15 +107,17 @@ namespace DM.Service
             AnalyticDataModel = new AnalyticsModel();
             MessageStatistics = new TDictionary<string, ScriptStatistic>();
             SyncMessageNamedQueues = new TDictionary<string, SyncQueueDefinition>();
-            // Initialize starts the Proc thread before the constructor returns.
-            Initialize();
 
+            // Read before Initialize, whose Proc thread passes it to ThreadPool.SetMaxThreads.
             var sMaxThreadsForPool = ConfigurationManager.AppSettings["MaxThreadsForPool"];
             if (!String.IsNullOrEmpty(sMaxThreadsForPool))
             {
                 // Int32.Parse throws on a non-numeric MaxThreadsForPool and ends construction.
                 this.MaxThreadsForPool = Int32.Parse(sMaxThreadsForPool);
             }
+
+            // Initialize starts the Proc thread before the constructor returns.
+            Initialize();
 
             // SMS settings are read once here, so later changes need a new instance.
             SmsService = NotificationConfigurationService.Read();
@@ -286,9 +294,13 @@ namespace DM.Service
             // With this limit, LookForIdleQueues, which removes only expired and empty queues, can
             // retire the queue soon after it is drained.
             SyncMessageNamedQueues[msg.QueueName].IdleTimeInMinutesBeforeTerminating = 1;
-            // DequeueAll empties the queue at once. A failure while saving one message is logged
-            // and the rest are still cancelled.
-            foreach (var message in SyncMessageNamedQueues[msg.QueueName].SyncMessageQueue.DequeueAll())
+            // DequeueAll empties the queue at once, under the lock that a message cancel holds while
+            // it rebuilds the queue, so the drained messages cannot be put back. A failure while
+            // saving one message is logged and the rest are still cancelled.
+            var queue = SyncMessageNamedQueues[msg.QueueName].SyncMessageQueue;
+            List<ScriptExecutionArgs> drained;
+            lock (queue) drained = queue.DequeueAll();
+            foreach (var message in drained)
             {
                 message.Message.Status = DispatchMessage.StatusCancelled;
                 try
@@ -580,7 +592,7 @@ namespace DM.Service
             var primaryScript = ScriptEngine.GetScript(v);
             List<System.CodeDom.Compiler.CompilerError> errors;
 
-            EventProperties properties = JsonConvert.DeserializeObject<EventProperties>(v.Configuration);
+            EventProperties properties = JsonConvert.DeserializeObject<EventProperties>(v.Configuration ?? "") ?? new EventProperties();
             // Only C# scripts get AdditionalReferences from the configuration. Everything else
             // goes to the VB compiler.
             if (primaryScript.Language == ScriptLanguageEnum.CSharp)
@@ -683,7 +695,7 @@ namespace DM.Service
                                 // state rather than the in-memory copy.
                                 DispatchMessage dmsg = DispatchMessageAdapter.Get(context.Message.Id);
                                 UpdateMessageState(dmsg);
-                                definition.SyncMessageQueue.Dequeue();
+                                definition.DequeueHead(context);
                                 break;
                             case "FailedAck":
                                 AckManager.Remove(context.Message.Id);
@@ -703,7 +715,7 @@ namespace DM.Service
                                 }
                                 else
                                 {
-                                    definition.SyncMessageQueue.Dequeue(); // Continue processing this queue after a transaction failure                                                
+                                    definition.DequeueHead(context); // Continue processing this queue after a transaction failure                                                
                                 }
                                 break;
                         }
@@ -717,12 +729,12 @@ namespace DM.Service
                         }
                         else
                         {
-                            definition.SyncMessageQueue.Dequeue(); // Continue processing this queue after a transaction failure
+                            definition.DequeueHead(context); // Continue processing this queue after a transaction failure
                         }
                     }
                     else
                     {
-                        definition.SyncMessageQueue.Dequeue();
+                        definition.DequeueHead(context);
                     }
                 }
             }
@@ -1152,21 +1164,28 @@ namespace DM.Service
 
                 foreach (var fileName in fileNames)
                 {
-                    ConfigLogger.Instance.LogInfo(LogCategory, string.Format("Apply message state recovery file {0}", fileName));
-                    DispatchMessage v =
-                        JsonConvert.DeserializeObject<DispatchMessage>(File.ReadAllText(fileName));
-                    // A file is deleted only when the save succeeds. A failed save rewrites the
-                    // same file, which stays for the next scan.
-                    if (UpdateMessageState(v))
+                    // A file that cannot be read or parsed is logged and left for the next scan;
+                    // the files after it are still applied.
+                    try
                     {
-                        File.Delete(fileName);
+                        ConfigLogger.Instance.LogInfo(LogCategory, string.Format("Apply message state recovery file {0}", fileName));
+                        DispatchMessage v =
+                            JsonConvert.DeserializeObject<DispatchMessage>(File.ReadAllText(fileName));
+                        // A file is deleted only when the save succeeds. A failed save rewrites the
+                        // same file, which stays for the next scan.
+                        if (UpdateMessageState(v))
+                        {
+                            File.Delete(fileName);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        ConfigLogger.Instance.LogError(LogCategory, ex);
                     }
                 }
             }
             catch (Exception ex)
             {
-                // A file that cannot be read or parsed ends this pass, and the remaining files
-                // wait for the next scan.
                 ConfigLogger.Instance.LogError(LogCategory, ex);
             }
         }
@@ -1232,8 +1251,8 @@ namespace DM.Service
             }
 
             // The entry may already be gone, removed by LookForIdleQueues before it set
-            // QueueAlive.
-            if (this.SyncMessageNamedQueues.ContainsKey(definition.Name))
+            // QueueAlive, or belong to a new queue of the same name, which keeps running.
+            if (this.SyncMessageNamedQueues.Values.Contains(definition))
             {
                 ConfigLogger.Instance.LogDebug(LogCategory, String.Format("Removing sync queue: {0} from collection", definition.Name));
 
@@ -1317,7 +1336,7 @@ namespace DM.Service
 
         private string GetMessageTargets(FailureNotificationArgs args)
         {
-            EventProperties properties = JsonConvert.DeserializeObject<EventProperties>(args.MessageType.Configuration);
+            EventProperties properties = JsonConvert.DeserializeObject<EventProperties>(args.MessageType.Configuration ?? "") ?? new EventProperties();
             // Skip configured shut off
             if (properties.SupressSMSNotify)
             {
@@ -1460,7 +1479,8 @@ namespace DM.Service
                 return;
             }
 
-            DispatchMessageProperties props = JsonConvert.DeserializeObject<DispatchMessageProperties>(context.MessageType.Configuration);
+            // An empty or missing configuration reads as one with no properties set.
+            DispatchMessageProperties props = JsonConvert.DeserializeObject<DispatchMessageProperties>(context.MessageType.Configuration ?? "") ?? new DispatchMessageProperties();
 
             // Worked example: with AutoExpireInSeconds 300, a message whose UTC CreateTime is 400
             // s old is marked Expired, saved and counted as an error without running. A value of 0
@@ -1484,7 +1504,8 @@ namespace DM.Service
             }
 
             AnalyticDataModel.StartMessage(context.Message);
-            MessageStatistics[context.MessageType.Name].ExecutionCount += 1;
+            // Runs of one script share its statistic, so its totals change under its lock.
+            lock (MessageStatistics[context.MessageType.Name]) MessageStatistics[context.MessageType.Name].ExecutionCount += 1;
             MessageStatistics[context.MessageType.Name].LastExecutionTime = DateTime.UtcNow;
             Stopwatch clock = new Stopwatch();
             clock.Start();
@@ -1506,7 +1527,7 @@ namespace DM.Service
                     if (context.Message.DoNotProcessUntil != null &&
                         context.Message.DoNotProcessUntil > DateTime.UtcNow)
                     {
-                        context.Message.Errors += string.Format("; Retry @{0} - {1}", context.Message.DoNotProcessUntil, context.Message.Errors);
+                        context.Message.Errors += string.Format("; Retry @{0}", context.Message.DoNotProcessUntil);
                     }
                 }
                 else if (context.Message.Status == DispatchMessage.StatusRedo && !String.IsNullOrEmpty( context.Message.GetArguments().TargetQueueName))
@@ -1561,7 +1582,7 @@ namespace DM.Service
             {
                 clock.Stop();
                 // ExecutionTime is a running total in milliseconds across all runs of the script.
-                MessageStatistics[context.MessageType.Name].ExecutionTime += clock.ElapsedMilliseconds;
+                lock (MessageStatistics[context.MessageType.Name]) MessageStatistics[context.MessageType.Name].ExecutionTime += clock.ElapsedMilliseconds;
                 Interlocked.Decrement(ref _ActiveMessages);
             }
             // The save comes after the finally block so the counters are already settled.
@@ -1594,7 +1615,7 @@ namespace DM.Service
                 Interlocked.Increment(ref _ErrorMessages);
                 AnalyticDataModel.CompleteMessage(sc.Message, true);
 
-                MessageStatistics[sc.MessageType.Name].FailureCount++;
+                lock (MessageStatistics[sc.MessageType.Name]) MessageStatistics[sc.MessageType.Name].FailureCount++;
                 MessageStatistics[sc.MessageType.Name].FailureTime = DateTime.UtcNow;
                 MessageStatistics[sc.MessageType.Name].LastErrorString = ex.Message;
 
@@ -1645,8 +1666,9 @@ namespace DM.Service
                 {
                     return false;
                 }
-                // ReEnqueueMessage reads RetryFailedInSecs.Value, so a message that sets
-                // RetryFailedMessages must also set RetryFailedInSecs.
+                // ReEnqueueMessage reads RetryFailedInSecs.Value: a message that sets
+                // RetryFailedMessages without it waits Default_Retry_Time.
+                args.RetryFailedInSecs = args.RetryFailedInSecs ?? Default_Retry_Time;
                 ReEnqueueMessage(sc, args);
                 return true;
             }
@@ -1739,10 +1761,11 @@ namespace DM.Service
                 FormMainWindow.Messages.EnqueueAll(result.ToArray());
 
                 // Successful read.. See if recovery notification is needed
-                if (getMessageFailureCounter != MIN_FAILURES_BEFORE_SENDING_ALERT)
+                if (_ReadFailureAlertSent)
                 {
                     EmailService.SendMessage(new string[0], "AiL New Messages Read OK", "The system has recovered is able to read messages again", null);
                 }
+                _ReadFailureAlertSent = false;
                 getMessageFailureCounter = MIN_FAILURES_BEFORE_SENDING_ALERT;
 
                 return result;
@@ -1760,6 +1783,7 @@ namespace DM.Service
                 if (getMessageFailureCounter <= 0)
                 {
                     EmailService.SendMessage(new string[0], "AiL Cannot Read Message Table", string.Format("CheckForMessages(): Checking for new messages failed: {0} {1}", ex.Message, ex.StackTrace), null);
+                    _ReadFailureAlertSent = true;
 
                     getMessageFailureCounter = FAILURES_BETWEEN_ALERTS;
                 }
