@@ -102,8 +102,8 @@ namespace DM.Service
 			}
 		    else
 		    {
-		        var guid = EndpointCacheManager.GetMd5Sum(content);
-		        var key = string.Format("{0}-{1}", name, guid);
+		        var hash = EndpointCacheManager.GetMd5Sum(content);
+		        var key = string.Format("{0}-{1}", name, hash);
 
 		        // A live entry is kept as is; only a missing or expired entry is replaced.
 		        if (EndpointCacheManager.EndpointCache.ContainsKey(key)) {
@@ -125,11 +125,11 @@ namespace DM.Service
 		{
 			// Keys are copied to a list first so removal does not change the collection being
 			// enumerated.
-			foreach (var name in EndpointCacheManager.EndpointCache
+			foreach (var key in EndpointCacheManager.EndpointCache
 				.Where(a => a.Value.Expires < DateTime.UtcNow)
 				.Select(a => a.Key).ToList())
 			{
-				EndpointCacheManager.EndpointCache.Remove(name);
+				EndpointCacheManager.EndpointCache.Remove(key);
 			}				
 		}
 	}

@@ -1289,12 +1289,12 @@ namespace DM.Service
                     }
 
                     double timeInMin = 15;
-                    var x = ConfigurationManager.AppSettings["TimeBetweenMessages"];
-                    if (!string.IsNullOrEmpty(x))
+                    var timeBetweenMessages = ConfigurationManager.AppSettings["TimeBetweenMessages"];
+                    if (!string.IsNullOrEmpty(timeBetweenMessages))
                     {
                         // double.Parse throws on a bad TimeBetweenMessages, and the catch below
                         // drops that notification.
-                        timeInMin = double.Parse(x);
+                        timeInMin = double.Parse(timeBetweenMessages);
                     }
 
                     // Failures inside the window are dropped, not held back. With the default 15

@@ -62,33 +62,33 @@ namespace DM.Service
     /// </summary>
     public static Dictionary<string, byte[]> GetAssemblies()
     {
-      var d = new Dictionary<string, byte[]>();
+      var assemblies = new Dictionary<string, byte[]>();
 
       var dirs = ConfigurationManager.AppSettings["AssemblyReferenceFolders"].Split(',');
 
-      foreach (var d1 in dirs)
+      foreach (var dir in dirs)
       {
-        foreach (var f in Directory.GetFiles(d1, "*.dll"))
+        foreach (var f in Directory.GetFiles(dir, "*.dll"))
         {
           var fi = new FileInfo(f);
 
-          d[fi.Name] = File.ReadAllBytes(f);
+          assemblies[fi.Name] = File.ReadAllBytes(f);
         }
       }
 
-      var fns = ConfigurationManager.AppSettings["AssemblyReferences"].Split(',');
+      var fileNames = ConfigurationManager.AppSettings["AssemblyReferences"].Split(',');
 
-      foreach (var f in fns)
+      foreach (var f in fileNames)
       {
         if (File.Exists(f))
         {
           var fi = new FileInfo(f);
 
-          d[fi.Name] = File.ReadAllBytes(f);
+          assemblies[fi.Name] = File.ReadAllBytes(f);
         }
       }
 
-      return d;
+      return assemblies;
     }
 
     public static string GetProductVersion()

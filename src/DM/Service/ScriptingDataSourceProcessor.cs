@@ -105,22 +105,22 @@ namespace DM.Service
     {
       try
       {
-        string s_assemblyPath = element.Assembly;
+        string assemblyPath = element.Assembly;
 
         // A path without a colon is treated as relative to the base directory; for example
         // "Sources\\Feed" becomes "<base>\\Sources\\Feed.dll".
-        if (s_assemblyPath.Contains(':') == false)
-          s_assemblyPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, element.Assembly);
+        if (assemblyPath.Contains(':') == false)
+          assemblyPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, element.Assembly);
 
 
-        if (s_assemblyPath.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) == false)
-          s_assemblyPath = s_assemblyPath + ".dll";
+        if (assemblyPath.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) == false)
+          assemblyPath = assemblyPath + ".dll";
 
-        ConfigLogger.Instance.LogInfo("Attempt to load " + s_assemblyPath);
+        ConfigLogger.Instance.LogInfo("Attempt to load " + assemblyPath);
 
         IScriptingDataSource se =
           (IScriptingDataSource)System.Activator.CreateInstance(Assembly
-            .LoadFile(s_assemblyPath)
+            .LoadFile(assemblyPath)
             .GetType(element.Classname, true)
           );
 
@@ -133,15 +133,15 @@ namespace DM.Service
       {
         ConfigLogger.Instance.LogCritical(LogCategory, ex);
 
-        FailureEvent se = new FailureEvent();
+        FailureEvent failEvent = new FailureEvent();
 
-        se.Name = "InitDataSource:" + element.Name;
+        failEvent.Name = "InitDataSource:" + element.Name;
 
-        se.Subject = $"Error: {ex.Message}\r\nMessage: {ex.StackTrace}";
+        failEvent.Subject = $"Error: {ex.Message}\r\nMessage: {ex.StackTrace}";
 
-        Host.SendEmail(se);
+        Host.SendEmail(failEvent);
 
-        Host.SendSMS(se);
+        Host.SendSMS(failEvent);
       }
     }
 
