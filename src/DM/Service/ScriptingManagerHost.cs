@@ -29,7 +29,7 @@ namespace DM.Service
         public DispatchMessageContext ServerContext { get; set; }
 
 
-        ReaderWriterLockSlim _LockList = new ReaderWriterLockSlim();
+        ReaderWriterLockSlim _LockTransactionLog = new ReaderWriterLockSlim();
 
         TList<DataSourceState> _dataSourceStats = new TList<DataSourceState>();
         DateTime _lastUpdate = DateTime.UtcNow;
@@ -164,7 +164,7 @@ namespace DM.Service
         {
             // One lock serialises the delete and append steps, so concurrent entries cannot
             // interleave or race the file rotation.
-            _LockList.EnterWriteLock();
+            _LockTransactionLog.EnterWriteLock();
             try
             {
                 var js = Newtonsoft.Json.JsonConvert.SerializeObject(entry);
@@ -196,7 +196,7 @@ namespace DM.Service
             }
             finally
             {
-                _LockList.ExitWriteLock();
+                _LockTransactionLog.ExitWriteLock();
             }
         }
 
