@@ -150,7 +150,7 @@ namespace DM.Service
     public class WebHttpNewtonJsonElement : System.ServiceModel.Configuration.BehaviorExtensionElement
     {
         [System.Configuration.ConfigurationProperty("enableStringEnumConverter")]
-        public bool EnableEnumeration { get { return (bool)this["enableStringEnumConverter"]; } set { this["enableStringEnumConverter"] = value; } }
+        public bool EnableStringEnumConverter { get { return (bool)this["enableStringEnumConverter"]; } set { this["enableStringEnumConverter"] = value; } }
 
         [System.Configuration.ConfigurationProperty("enableIsoDateTimeConverter")]
         public bool EnableIsoDateTimeConverter { get { return (bool)this["enableIsoDateTimeConverter"]; } set { this["enableIsoDateTimeConverter"] = value; } }
@@ -170,7 +170,7 @@ namespace DM.Service
                 DefaultOutgoingResponseFormat = System.ServiceModel.Web.WebMessageFormat.Json,
                 AutomaticFormatSelectionEnabled = false,
                 EnableIsoDateTimeConverter = EnableIsoDateTimeConverter,
-                EnableStringEnumConverter = EnableEnumeration
+                EnableStringEnumConverter = EnableStringEnumConverter
             };
             return behavior;
         }
