@@ -119,7 +119,6 @@ namespace DM.Service
             try
             {
                 Program.ServerContext.LoggingQueue.Enqueue(ScriptLogMessageArgs.Create("Info", $"Recompiled script: {name}"));
-                var contentType = WebOperationContext.Current.IncomingRequest.Headers.Get("Content-Type");
                 var ret = Program.MessageEventInstance.CompileProduction(name, JsonConvert.SerializeObject(theScript));
                 if (ret.Length == 0)
                 {
@@ -174,7 +173,6 @@ namespace DM.Service
             try
             {
                 Program.ServerContext.LoggingQueue.Enqueue(ScriptLogMessageArgs.Create("Info", $"Recompiled script: {name}"));
-                var contentType = WebOperationContext.Current.IncomingRequest.Headers.Get("Content-Type");
                 var reader = new StreamReader(streamdata);
                 var data = reader.ReadToEnd();
                 reader.Close();
@@ -604,7 +602,6 @@ namespace DM.Service
             DispatchMessageType scriptContext = null;
             try
             {
-                var contentType = WebOperationContext.Current.IncomingRequest.Headers.Get("Content-Type");
                 var userName = WebOperationContext.Current.IncomingRequest.Headers.Get("User-Name");
                 var reader = new StreamReader(streamdata);
                 var data = reader.ReadToEnd();

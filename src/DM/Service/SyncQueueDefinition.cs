@@ -164,7 +164,7 @@ namespace DM.Service
         }
         protected override object CreateBehavior()
         {
-            var behavior = new WebHttpJsonBehavior
+            return new WebHttpJsonBehavior
             {
                 DefaultBodyStyle = System.ServiceModel.Web.WebMessageBodyStyle.WrappedRequest,
                 DefaultOutgoingResponseFormat = System.ServiceModel.Web.WebMessageFormat.Json,
@@ -172,7 +172,6 @@ namespace DM.Service
                 EnableIsoDateTimeConverter = EnableIsoDateTimeConverter,
                 EnableStringEnumConverter = EnableStringEnumConverter
             };
-            return behavior;
         }
 
         public class WebHttpJsonBehavior : System.ServiceModel.Description.WebHttpBehavior
