@@ -120,7 +120,7 @@ namespace DM.Service
             // through Invoke before the task scripts are reinitialised.
             this.Invoke((ThreadStart)delegate
             {
-                this.DisplayActiveMessages();
+                this.DisplayScriptList();
             });
             // Reinitialize the processors when the scripts are recompiled
             foreach (var mt in Program.MessageEventInstance.MessageTypes.Values)
@@ -187,7 +187,7 @@ namespace DM.Service
                 {
                     this.Invoke((ThreadStart)delegate
                     {
-                        this.DisplayActiveMessages();
+                        this.DisplayScriptList();
                     });
                 }
                 if (this.IsDisposed)
@@ -290,7 +290,7 @@ namespace DM.Service
             _TimerServiceWatchDog.Interval = 1000;
             _TimerServiceWatchDog.Enabled = true;
             _TimerServiceWatchDog.Start();
-            DisplayActiveMessages();
+            DisplayScriptList();
             if (DispatchManagementControlProcessor.Running)
             {
                 Program.ServerContext.LoggingQueue.Enqueue(ScriptLogMessageArgs.Create("Info", "Scripting Management service is running.", ""));
@@ -442,7 +442,7 @@ namespace DM.Service
                 // script list is refreshed only after a successful compile.
                 Program.MessageEventInstance.CompileProduction();
                 Program.ServerContext.LoggingQueue.Enqueue(ScriptLogMessageArgs.Create("Info", "Recompiled dispatch manager production scripts", ""));
-                this.DisplayActiveMessages();
+                this.DisplayScriptList();
             }
             catch (Exception ex)
             {
@@ -585,7 +585,7 @@ namespace DM.Service
             }
         }
 
-        private void DisplayActiveMessages()
+        private void DisplayScriptList()
         {
             this.listViewScriptList.Items.Clear();
             foreach (KeyValuePair<string, DispatchMessageType> de in Program.MessageEventInstance.MessageTypes)
